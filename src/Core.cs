@@ -248,6 +248,12 @@ namespace RenameStudio {
         /// Each key maps to its own list of rules.
         /// </summary>
         public Dictionary<string, List<Rule>> Templates = new Dictionary<string, List<Rule>>();
+        static string Location { get { return Path.Combine(Disk.Home, "settings.json"); } }
+        /// <summary>
+        /// Nothing saved yet gives the defaults above.
+        /// </summary>
+        public static Settings Load() { return File.Exists(Location) ? (Settings)Disk.Read(Location, typeof(Settings)) : new Settings(); }
+        public void Save() { Disk.Save(Location, this); }
     }
     public class Provider { public string Name = "", Url = "", Key = "", Model = ""; }
     /// <summary>

@@ -116,14 +116,18 @@ namespace RenameStudio {
     using (var response = await client.PostAsync(address, new StringContent(body, Encoding.UTF8, "application/json"), token)) {
      token.ThrowIfCancellationRequested();
      if (!response.IsSuccessStatusCode) throw new Exception("请求失败，HTTP " + (int)response.StatusCode + "。请核对地址、模型名称、额度和密钥。");
-     dynamic data = Engine.Json.DeserializeObject(await response.Content.ReadAsStringAsync());
-     // The reply must have a choices array. The first choice's message content is the answer.
-     dynamic[] choices = data["choices"];
-     string text = choices[0]["message"]["content"];
-     if (string.IsNullOrWhiteSpace(text)) throw new Exception("模型没有返回文本");
-     return text.Trim();
+     return ParseModel(await response.Content.ReadAsStringAsync());
     }
    }
+  }
+
+  static string ParseModel(string reply) {
+   dynamic data = Engine.Json.DeserializeObject(reply);
+   // The reply must have a choices array. The first choice's message content is the answer.
+   dynamic[] choices = data["choices"];
+   string text = choices[0]["message"]["content"];
+   if (string.IsNullOrWhiteSpace(text)) throw new Exception("模型没有返回文本");
+   return text.Trim();
   }
 
   /// <summary>

@@ -128,7 +128,7 @@ namespace RenameStudio
                 owner.cfg.Templates.Remove(name);
                 try
                 {
-                    owner.SavePrefs();
+                    owner.cfg.Save();
                 }
                 catch
                 {
@@ -875,7 +875,7 @@ namespace RenameStudio
         private sealed partial class ck
         {
             public TextBlock count;
-            public AiScope ai;
+            public AiScope ux;
         }
     }
 }

@@ -80,7 +80,7 @@ namespace RenameStudio {
       bool? ext = ImportExtension(sheet != null);
       if (ext == null) return;
       if (sheet != null) FillSheet(sheet, ext.Value);
-      else FillNames(lines, ext.Value);
+      else FillNames(lines, ext.Value, false);
     }
 
     /// <summary>
@@ -277,10 +277,11 @@ namespace RenameStudio {
     void History() {
       var w = Dialog("操作历史", 720, 590, "history"); w.MinWidth = 526;
       var q = Stack();
+      var recovery = new RecoveryScope { w = w, owner = this };
       // The pending file marks an unfinished batch, and recovery is offered ahead of the list.
       if (File.Exists(Disk.Pending)) {
         q.Children.Add(Note("检测到未完成的批次。请先连接原磁盘或 NAS，保留临时文件。\n" + Disk.Pending));
-        q.Children.Add(Btn("尝试恢复原名", () => RestorePending(w), null, "soft", null, "press"));
+        q.Children.Add(Btn("尝试恢复原名", recovery.Recover, null, "soft", null, "press"));
       }
       string[] logs = Logs();
       if (logs.Length == 0) q.Children.Add(Note("尚无已完成的批次。"));
@@ -291,13 +292,12 @@ namespace RenameStudio {
         try { record = Disk.GetRecord(path); } catch (IOException ex) { q.Children.Add(Note(ex.Message)); q.Children.Add(Line()); continue; }
         bool? wasUndo = WasUndo(record);
         var details = new Border { Visibility = Visibility.Collapsed, MaxHeight = 282, Background = BrushOf("faint"), Margin = M(0, 0, 0, 9) };
-        Button more = null;
-        // more is declared first so the click handler can refer to its own button.
-        more = Btn("", () => ToggleRecord(more, details, record, wasUndo), null, "link");
+        var scope = new RecordScope { entry = record, wasUndo = wasUndo, details = details, undoFile = new UndoFileScope { path = path, recovery = recovery } };
+        Button more = scope.more = Btn("", scope.Toggle, null, "link");
         more.HorizontalContentAlignment = HorizontalAlignment.Stretch;
-        RecordMore(more, false);
-        var verify = Btn("核对文件", () => Verify(record), null, "link", null, "press");
-        q.Children.Add(Margin(GridOf("* Auto Auto", more, verify, Btn(wasUndo == true ? "重新应用" : wasUndo == false ? "撤销该批" : "反向改名", () => UndoRecord(path), null, "link", null, "press")), 0, 4, 0, 5));
+        scope.ShowHeader(false);
+        var verify = Btn("核对文件", scope.Inspect, null, "link", null, "press");
+        q.Children.Add(Margin(GridOf("* Auto Auto", more, verify, Btn(wasUndo == true ? "重新应用" : wasUndo == false ? "撤销该批" : "反向改名", scope.undoFile.Undo, null, "link", null, "press")), 0, 4, 0, 5));
         q.Children.Add(details);
         q.Children.Add(Line());
       }
@@ -443,7 +443,7 @@ namespace RenameStudio {
       HttpMessageHandler handler = transport ?? new HttpClientHandler { AllowAutoRedirect = false, UseDefaultCredentials = false };
       using (var client = new HttpClient(handler, true) { Timeout = TimeSpan.FromSeconds(90) }) {
         using (var request = new HttpRequestMessage(HttpMethod.Post, Address(p.Url))) {
-          request.Headers.TryAddWithoutValidation("Authorization", "Bearer " + p.Key);
+          request.Headers.TryAddWithoutValidation("Authorization", "Bearer " + Unprotect(p.Key));
           request.Content = new StringContent(new JavaScriptSerializer().Serialize(new {
             model = p.Model, temperature = 0, max_tokens = 1800,
             messages = new[] { new { role = "system", content = system }, new { role = "user", content = input } }

@@ -33,44 +33,39 @@ using Microsoft.Win32;
 namespace RenameStudio {
     public partial class Studio : Window {
     private void AiPanel(StackPanel p,Button reset) {
-        var publicMode=IsPublic;
+        var publicMode=IsPublic;var ai=new AiScope{owner=this};
         // The picker index is 0 in public mode, 2 when aiNames is set, otherwise 1. Choosing index
-        // 2 clears rules, because per-item naming works without local rules.
+        // 2 names each item through the model; the local rules are kept for the other choices.
         var provider=Input("处理方式",Pick(new[]{"公共 AI · 生成本地规则","自备 API · 生成本地规则","自备 API · 逐项生成新名称"},publicMode?0:aiNames?2:1,choice=>{
-            aiNames=choice==2;if(aiNames) rules=null;Editor();Refresh();
+            ai.ChooseSource(choice);Editor();Refresh();
         },true));
         var hint=publicMode?"提示词不超过 "+PublicPromptLimit+" 个字符，请合理规划提示词写法。\n例如，删除方括号及其中的内容，再加两位序号。":aiNames?"例如 将中文文件名译成英文":"例如 删除方括号及其中内容，再加两位序号";
         // Typed text writes straight into prompt. Line breaks are allowed only outside public
         // mode.
-        var t=Text(prompt,hint,new Action<string>(s=>{prompt=s;}));t.TextWrapping=TextWrapping.Wrap;t.AcceptsReturn=!publicMode;t.VerticalContentAlignment=VerticalAlignment.Top;t.Height=86;
+        var t=ai.t=Text(prompt,hint,ai.SetPrompt);t.TextWrapping=TextWrapping.Wrap;t.AcceptsReturn=!publicMode;t.VerticalContentAlignment=VerticalAlignment.Top;t.Height=86;
         FrameworkElement source;
-        if(publicMode) source=GridOf("* Auto",Note(PublicEndpoint==null?"公共 AI 暂未开放":"免费 · 仅生成规则"),Btn("使用说明",null,null,"link",null,"open"));
-        else if(cfg.Apis.Count>0) source=GridOf("* Auto",Input("模型配置",Combo(cfg.Apis.Select(x=>x.Name),cfg.Active,i=>{cfg.Active=i;Save();})),I("settings","管理模型配置",()=>Api(),"open"));
+        if(publicMode) source=GridOf("* Auto",Note(PublicEndpoint==null?"公共 AI 暂未开放":"免费 · 仅生成规则"),Btn("使用说明",ai.Costs,null,"link",null,"open"));
+        else if(cfg.Apis.Count>0) source=GridOf("* Auto",Input("模型配置",Combo(cfg.Apis.Select(x=>x.Name),cfg.Active,ai.SetActive)),I("settings","管理模型配置",ai.OpenSettings,"open"));
         else source=Note("请先添加自己的模型配置。");
         // In public mode with no PublicEndpoint, the main button switches to the user's own API
         // instead. Otherwise it runs Generate when it can, or opens the model configuration.
-        var task=publicMode&&PublicEndpoint==null?Btn("使用自备 API",()=>{cfg.PublicAi=false;Save();Editor();Refresh();},null,"soft",null,"press")
+        var task=publicMode&&PublicEndpoint==null?Btn("使用自备 API",()=>{ai.Back();Refresh();},null,"soft",null,"press")
             :publicMode||cfg.Apis.Count>0?Btn("生成预览",Generate,"ai","soft",null,"press")
-            :Btn("添加模型配置",Api,"plus","soft",null,"press");task.Height=38;
+            :Btn("添加模型配置",ai.OpenSettingsFromTask,"plus","soft",null,"press");task.Height=38;ai.task=task;
         AutomationProperties.SetName(t,"用一句话描述要求");
         p.Children.Add(GridOf("284 16 * 16 148",Stack(provider,Margin(source,0,10,0,0)),null,t,null,task));
         FrameworkElement note=Note(publicMode?PublicEndpoint==null?"本版尚未接入公共服务。可切换到自备 API，或直接使用本地工具和模板。":"生成后点「存为模板」，下次直接套用，修改和复用模板都不消耗次数。":aiNames?"每批发送 30 个以内的文件主名和临时序号。仅处理可见勾选项，不上传路径或文件内容。所有批次核对通过后填入预览。":"仅发送指令和规则说明。生成后可一键存为模板，下次在本机修改、复用，无需再调用 AI。");
         if(publicMode){
             var count=T("",12,"sub",false);count.Name="PublicCount";
-            // Rejects a keystroke when its UTF-8 byte count plus PublicUsed would pass
-            // PublicPromptLimit.
-            t.PreviewTextInput+=(sender,e)=>e.Handled=Encoding.UTF8.GetByteCount(e.Text)+PublicUsed>PublicPromptLimit;
-            DataObject.AddPastingHandler(t,(sender,e)=>{
-                // A paste is cancelled when the clipboard has no Unicode text, or when Len rejects
-                // the text that would remain once the selection is removed.
-                if(!e.DataObject.GetDataPresent(DataFormats.UnicodeText,true)||!Len(t.Text.Remove(t.SelectionStart,t.SelectionLength))){e.CancelCommand();return;}
-                var s=Convert.ToString(e.DataObject.GetData(DataFormats.UnicodeText))??"";
-                if(Encoding.UTF8.GetByteCount(s)+PublicUsed>PublicPromptLimit) e.CancelCommand();
-            });
+            // Typed and pasted text is counted in code points against PublicPromptLimit before it
+            // is inserted.
+            var guard=new ck{count=count,ux=ai};
+            t.PreviewTextInput+=guard.OnTextInput;
+            DataObject.AddPastingHandler(t,guard.OnPasting);
             // Runs once now so the count shows before any edit, then again after every text
             // change.
-            Counter();
-            t.TextChanged+=(sender,e)=>Counter();
+            guard.Refresh();
+            t.TextChanged+=guard.OnTextChanged;
             note=GridOf("* Auto",note,Margin(count,14,0,22,0));
         }
         p.Children.Add(Options(note,reset));
@@ -190,10 +185,10 @@ namespace RenameStudio {
                 w.StateChanged+=FrameState;w.KeyDown+=(s,e)=>{if(e.Key==Key.Escape&&!e.Handled&&!(w is HelpWindow)){var c=e.OriginalSource as ComboBox;if(c==null||!c.IsDropDownOpen){e.Handled=true;w.Close();}}};
             }
             var buttons=Row();
-            if(w is HelpWindow) buttons.Children.Add(fv("minimize","最小化",()=>w.WindowState=WindowState.Minimized,"press"));
+            if(w is HelpWindow) buttons.Children.Add(CompactIcon("minimize","最小化",()=>w.WindowState=WindowState.Minimized,"press"));
             StackPanel right=buttons;
-            if(resizable) {var zoom=fv("maximize","最大化",()=>w.WindowState=w.WindowState==WindowState.Maximized?WindowState.Normal:WindowState.Maximized,"press");zoom.Name="WindowZoom";right.Children.Add(zoom);}
-            var close=fv("remove","关闭",w.Close,"close");close.Name="WindowClose";buttons.Children.Add(close);
+            if(resizable) {var zoom=CompactIcon("maximize","最大化",()=>w.WindowState=w.WindowState==WindowState.Maximized?WindowState.Normal:WindowState.Maximized,"press");zoom.Name="WindowZoom";right.Children.Add(zoom);}
+            var close=CompactIcon("remove","关闭",w.Close,"close");close.Name="WindowClose";buttons.Children.Add(close);
             // Without this, clicks on the buttons would land on the chrome caption area instead.
             WindowChrome.SetIsHitTestVisibleInChrome(buttons,true);
             var header=GridOf("24 * Auto",Brand("mark",22),Margin(T(heading??w.Title,16,"ink",true),10,0,10,0),buttons);header.Height=52;header.Margin=M(20,0,12,0);

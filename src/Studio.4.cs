@@ -46,8 +46,8 @@ namespace RenameStudio
                 if (child is Button)
                     WindowChrome.SetIsHitTestVisibleInChrome((IInputElement)child, true);
             }
-            Button min = ge("WindowMinimize", "minimize", "最小化", () => { WindowState = WindowState.Minimized; }, "press");
-            maximizeButton = ge("WindowZoom", "maximize", "最大化", ToggleMaximized, "press");
+            Button min = ChromeIcon("WindowMinimize", "minimize", "最小化", () => { WindowState = WindowState.Minimized; }, "press");
+            maximizeButton = ChromeIcon("WindowZoom", "maximize", "最大化", ToggleMaximized, "press");
             // If capture is lost mid-press, the pressed state is cleared so the button does not
             // stay painted as pressed.
             maximizeButton.LostMouseCapture += delegate { zoomDown = false; ZoomFeedback(false); };
@@ -67,7 +67,7 @@ namespace RenameStudio
                 if (inside)
                     button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
             };
-            var close = ge("WindowClose", "remove", "关闭", Close, "close");
+            var close = ChromeIcon("WindowClose", "remove", "关闭", Close, "close");
             // Hovering turns the close glyph to the danger color; leaving restores the transparent
             // background and mid color.
             close.MouseEnter += delegate { close.Background = BrushOf("hover"); close.Content = Glyph("remove", 16, "danger"); };
@@ -524,7 +524,7 @@ namespace RenameStudio
             var saved = TemplateCopy();
             if (exists && !Ask("将用当前规则替换模板「" + key + "」。", "替换模板", owner)) return false;
             cfg.Templates[key] = saved;
-            try { SavePrefs(); }
+            try { cfg.Save(); }
             catch (Exception)
             {
                 if (exists) cfg.Templates[key] = previous;

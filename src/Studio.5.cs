@@ -65,9 +65,9 @@ namespace RenameStudio {
         /// and its message shown through Info, so it never escapes the click handler. The shortcut
         /// is only display text and binds no key.
         /// </summary>
-        static MenuItem MenuEntry(string title, Action action, string shortcut = "", string cue = "press") {
+        static MenuItem MenuEntry(string title, Action action, string shortcut = "", string sound = "press") {
             var item = new MenuItem { Header = title, InputGestureText = shortcut };
-            item.Click += (s, e) => { try { Sounds.Play(cue); action(); } catch (Exception ex) { Info(ex.Message); } };
+            item.Click += (s, e) => { try { Sounds.Play(sound); action(); } catch (Exception ex) { Info(ex.Message); } };
             return item;
         }
         static void Popup(FrameworkElement host, ContextMenu menu) {
@@ -119,20 +119,21 @@ namespace RenameStudio {
             releaseLabel.ToolTip = "序名 · 批量重命名   1.0.0 正式版";
             var brand = Row(Brand("mark", 32), Margin(Brand("wordmark", 49), 9, 0, 0, 0), Margin(releaseLabel, 12, 2, 0, 0), Margin(Divider(), 19, 0, 19, 0),
                 T("让杂乱的文件名变得井然有序", 13, "sub"));
-            var guide = Tool("help", "使用帮助", ShowGuide, "打开使用帮助  ·  按 F1 查看当前功能");
+            var scope = new TopBarScope { owner = this };
+            var guide = scope.guide = Tool("help", "使用帮助", scope.Help, "打开使用帮助  ·  按 F1 查看当前功能");
             guide.Name = "OpenHelp";
-            // pin is declared before it is assigned. Its icon state is synced to IsTopmost as soon
+            // pin is declared before it is assigned. Its icon state is synced to cfg.Pin as soon
             // as the button exists.
-            Button pin = null; pin = ToolIcon("pin", "窗口置顶", TogglePin, null); SyncHeaderIcon(pin, "pin", IsTopmost);
-            var history = Tool("history", "历史记录", History, "操作历史");
+            Button pin = null; pin = scope.pin = ToolIcon("pin", "窗口置顶", scope.TogglePin, null); scope.ShowPin();
+            var history = scope.history = Tool("history", "历史记录", History, "操作历史");
             var tools = Row(
                 Tool("templates", "模板", Templates), history,
                 guide,
-                Margin(Divider(), 10, 0, 13, 0), pin, Margin(ToolIcon("theme", dark ? "切换浅色模式" : "切换深色模式", ToggleTheme, null), 4, 0, 0, 0),
-                Margin(ToolIcon("settings", "设置与模型服务", Settings, "open"), 4, 0, 0, 0));
+                Margin(Divider(), 10, 0, 13, 0), pin, Margin(ToolIcon("theme", dark ? "切换浅色模式" : "切换深色模式", scope.ToggleTheme, null), 4, 0, 0, 0),
+                Margin(ToolIcon("settings", "设置与模型服务", scope.OpenPreferences, "open"), 4, 0, 0, 0));
             // FrameState runs on every header resize and once more at the end of Build, so the
             // frame state is right before any resize happens.
-            var top = MainBar(brand, tools); top.SizeChanged += FrameState;
+            var top = MainBar(brand, tools); top.SizeChanged += (s, e) => FrameState(this, e); top.SizeChanged += scope.BarResized;
             tabs = Row(); tabs.Margin = M(27, 0, 24, 0);
             var chips = Box(tabs, "bg", 0, 0); chips.Height = 46; chips.BorderBrush = BrushOf("line"); chips.BorderThickness = M(0, 1, 0, 1);
             var head = Box(Stack(top, chips), "panel", 0, 0);
@@ -142,18 +143,16 @@ namespace RenameStudio {
             // The scope bar is handed to the editor area as its filter notice. Showing or hiding
             // the bar changes the space the area must lay out, so every visibility change forces a
             // new measure.
-            var region = new EditorArea { Child = card, FilterNotice = scopeBar };
-            scopeBar.IsVisibleChanged += (s, e) => region.InvalidateMeasure();
+            var region = scope.region = new EditorArea { Child = card, FilterNotice = scopeBar };
+            scopeBar.IsVisibleChanged += scope.AreaChanged;
             var workbench = Docked(region, null, panel);
             info = T("", 13, "sub"); selected = T("", 14, "ink", true);
             undo = Btn("撤销上次重命名", UndoLatest, null, "border", null, "press"); undo.Width = 164; undo.Height = 38; UpdateUndo();
-            // Before renaming, the selection, the reanchor start and the failure focus are
-            // cleared, then Action(true) runs.
-            run = Btn("执行重命名", () => { Engine.Selection = ""; Engine.ReanchorStart = 0; ClearFailureFocus(); Action(true); }, null, "primary", "确认后执行  Ctrl + Enter", "press");
+            run = Btn("执行重命名", scope.Run, null, "primary", "确认后执行  Ctrl + Enter", "press");
             run.Width = 143; run.Height = 40; ((TextBlock)run.Content).FontSize = 14;
-            // Toggling related files stores the flag and re-previews inside Preserve, so the
-            // preview is rebuilt with the new linking rule.
-            var related = Tick("关联同名文件", linked, v => { linked = v; Preserve("",()=>Preview()); }, true);
+            // Toggling related files stores the flag and re-previews, so the preview is rebuilt
+            // with the new linking rule.
+            var related = Tick("关联同名文件", linked, scope.Link, true);
             related.ToolTip = "仅关联已导入并勾选的同目录配套文件，如字幕、视频的 -thumb.jpg、歌词和 RAW 配套 JPG。关联项不占序号。";
             emptyStatus = Glyph("file", 16, "mid");
             readyStatus = Box(Glyph("check", 11, "accent"), "soft", 10, 0, null); readyStatus.Width = readyStatus.Height = 19;
@@ -214,22 +213,23 @@ namespace RenameStudio {
             Refresh();
             combo.SelectionChanged += (s, e) => Refresh();
             // The combo shows the soft background only while it has keyboard focus.
-            combo.GotKeyboardFocus += (s, e) => combo.Background = BrushOf("soft");
-            combo.LostKeyboardFocus += (s, e) => combo.Background = Brushes.Transparent;
+            var scope = new PickerScope { mark = mark, glyph = glyph, combo = combo, view = view };
+            combo.GotKeyboardFocus += scope.FocusIn;
+            combo.LostKeyboardFocus += scope.FocusOut;
             return view;
         }
         Grid BuildList() {
-            // Each edit of the search box writes straight into filter.
-            search = Text(filter, "筛选文件名", v => filter = v);
+            // Each edit of the search box refilters the list.
+            var scope = new ListScope { owner = this };
+            search = Text(filter, "筛选文件名", scope.Filter);
             search.Width = 135; search.MinHeight = 32; search.Height = 32; search.Padding = M(34, 4, 8, 4);
             search.Background = BrushOf("bg"); search.BorderBrush = Brushes.Transparent;
             var lens = Margin(Glyph("search", 16, "sub"), 11, 0, 0, 0); lens.HorizontalAlignment = HorizontalAlignment.Left; lens.IsHitTestVisible = false;
             var filterControl = new Grid { VerticalAlignment = VerticalAlignment.Center }; filterControl.Children.Add(search); filterControl.Children.Add(lens);
             AutomationProperties.SetName(search, "筛选文件名");
             // The combo shows the Sorts names without the leading '按', but the message uses the
-            // untrimmed entry. Changing the sort resets the selection and the reanchor start
-            // before previewing again.
-            order = Combo(Engine.Sorts.Select(x => x.TrimStart('按')), sort, i => { sort = i; Selection = ""; ReanchorStart = 0; Info("已按" + Engine.Sorts[i]); Preview(); });
+            // untrimmed entry. Changing the sort reorders the list unless the order is manual.
+            order = Combo(Engine.Sorts.Select(x => x.TrimStart('按')), sort, scope.Sort);
             order.ToolTip = "勾选项按完整列表的当前顺序编号，筛选仅影响显示";
             AutomationProperties.SetName(order, "文件排序");
             counter = T("0", 14, "sub");
@@ -238,35 +238,12 @@ namespace RenameStudio {
             var more = (Button)null;
             addFiles = Btn("添加文件", OpenFiles, "fileplus", "soft", "Ctrl + O", "press");
             addFiles.Height = 34; addFiles.Padding = M(10, 4, 10, 4);
-            // A new menu is built on every call, for both the more button and right-click, so no
-            // menu instance is ever shared between the two openings.
-            ContextMenu MoreMenu() => NewMenu(
-                MenuEntry("清除名字已改变的", SkipChanged, "Ctrl + W"),
-                MenuEntry("清除没能改出新名字的", SkipNoStem, "Ctrl + K"),
-                Blank(100),
-                MenuEntry("按当前规则重排序号", RestartNumber, "Ctrl + T"),
-                MenuEntry("从当前显示重新编号", RenumberCurrentView, "Ctrl + R"),
-                new Separator(),
-                MenuEntry("开始算自定义编号", SelectStartNumber),
-                MenuEntry("刷新预览", ManualRefresh, "F5"),
-                MenuEntry("打开文件夹", OpenCurrent, "Ctrl + D"),
-                MenuEntry("复制选中的文件名", CopySelected, "Ctrl + Alt + V"),
-                MenuEntry("重命名选中的文件", Rename, "F2"),
-                MenuEntry("更名后查找替换", AfterRename),
-                new Separator(),
-                MenuEntry("依次重命名其他文件夹", Others, "Ctrl + B"),
-                MenuEntry("把选中的文件复制到文件夹", CopyTo, "Ctrl + C"),
-                MenuEntry("把选中的文件移到文件夹", MoveTo, "Ctrl + M"),
-                new Separator(),
-                MenuEntry("保存文件清单(M3U)", OutputM3U, "Ctrl + Shift + M"),
-                MenuEntry("清空列表", ClearList)
-            );
-            more = ToolIcon("more", "更多操作", () => Popup(more, MoreMenu()), "open");
+            more = scope.more = ToolIcon("more", "更多操作", scope.More, "open");
             var ready = Row(T("文件列表", 17, "ink", true), Margin(counter, 10, 0, 0, 0),
                 Margin(addFiles, 23, 0, 0, 0), Margin(ToolIcon("folder", "添加文件夹或读取其中的文件", OpenFolder), 12, 0, 0, 0), Margin(ToolIcon("trash", "清空列表，不删除磁盘文件", ClearList), 4, 0, 0, 0), Margin(more, 4, 0, 0, 0));
-            // Starts checked; each toggle passes the new state to Set.
-            checkAll = Tick("", true, v => Set(v), false); checkAll.ToolTip = "勾选或取消所有可见项";
-            var before = T("", 12, "sub"); var direction = Glyph("next", 13, "muted"); var after = T("新文件名", 12, "sub");
+            // Starts checked; each toggle passes the new state to CheckAll.
+            checkAll = Tick("", true, scope.CheckAll, false); checkAll.ToolTip = "勾选或取消所有可见项";
+            var before = scope.before = T("", 12, "sub"); var direction = scope.direction = Glyph("next", 13, "muted"); var after = scope.after = T("新文件名", 12, "sub");
             TextBlock from = Margin(T("状态", 12, "sub"), 27, 0, 0, 0);
             from.HorizontalAlignment = HorizontalAlignment.Left;
             // The header uses the same Columns layout as the rows. Its right margin adds the
@@ -282,23 +259,23 @@ namespace RenameStudio {
                 before.Text = apart ? "原文件名" : "原文件名 / 新文件名";
                 Visible(direction, apart); Visible(after, apart);
             }
-            NameHeaders();
-            // Choosing the same layout again does nothing. A new choice is saved, the headers are
-            // redrawn and the list items are refreshed so their rows render in the new layout.
-            layoutChoice = Combo(new[] { "上下对比", "左右换行", "同步滚动" }, cfg.NameLayout, m => {
-                if (cfg.NameLayout != m) { cfg.NameLayout = m; cfg.Store(); NameHeaders(); list.Items.Refresh(); }
-            });
+            scope.ShowHeader();
+            // A new choice is stored, the headers are redrawn and the list is shown again so its
+            // rows render in the new layout.
+            layoutChoice = Combo(new[] { "上下对比", "左右换行", "同步滚动" }, cfg.NameLayout, scope.SetLayout);
             layoutChoice.ToolTip = "上下对比 · 每个文件独立分组\n左右换行 · 两列完整显示\n同步滚动 · 拖动底部滑块或按住 Shift 滚动鼠标滚轮";
             AutomationProperties.SetName(layoutChoice, "文件名对比方式");
             // Odd sort indexes get the descending icon and even ones the ascending icon; for
             // example, index 3 shows "sortdesc".
-            var sorting = Picker(order, i => i % 2 == 1 ? "sortdesc" : "sort", 110);
+            var sorting = scope.sorting = Picker(order, i => i % 2 == 1 ? "sortdesc" : "sort", 110);
             void SortTip() { var picked = order.Items[order.SelectedIndex].ToString(); sorting.ToolTip = picked == "按文件名" ? null : picked; }
             SortTip();
             order.SelectionChanged += (s, e) => SortTip();
+            order.SelectionChanged += scope.OrderChanged;
+            scope.FitSorting();
             // Index 2 shows the sync icon, 1 the columns icon and anything else the compare icon.
             var skewing = Picker(layoutChoice, i => i == 2 ? "sync" : i == 1 ? "columns" : "compare", 112);
-            listTools = Row(sorting, ToolIcon("higher", "上移", Higher, "reorder"), ToolIcon("lower", "下移", Lower, "reorder"),
+            listTools = Row(sorting, ToolIcon("higher", "上移", scope.Up, "reorder"), ToolIcon("lower", "下移", scope.Down, "reorder"),
                 Margin(Divider(), 10, 0, 13, 0), skewing,
                 Margin(filterControl, 12, 0, 0, 0));
             var tasks = GridOf("Auto * Auto", ready, null, listTools); tasks.Height = 58;
@@ -308,7 +285,7 @@ namespace RenameStudio {
             // The scope bar holds the scope text, the keep-visible action and a clear-filter link.
             // It starts hidden.
             scopeBar = Margin(Box(GridOf("* Auto Auto", Margin(scopeLabel, 12, 0, 0, 0),
-                keepVisible, Btn("清除筛选", () => { Filter(); Info("已清除筛选"); }, null, "link", null, "press")), "faint", 3, 0), 28, 0, 28, 10);
+                keepVisible, Btn("清除筛选", scope.ClearSearch, null, "link", null, "press")), "faint", 3, 0), 28, 0, 28, 10);
             Visible(scopeBar, false);
             columnHeader = Stack(Line(), Box(names, "faint", 0, 0), Line());
             var all = Stack(Margin(tasks, 28, 0, 28, 0), scopeBar, columnHeader);
@@ -329,40 +306,32 @@ namespace RenameStudio {
             scrollDock = BuildNameScroll();
             var itemView = new FrameworkElementFactory(typeof(RowView));
             list.ItemTemplate = new DataTemplate { VisualTree = itemView };
-            list.MouseDoubleClick += (s, e) => OpenCurrent();
+            list.MouseDoubleClick += scope.DoubleClick;
             // Walks from the hit element up to its ListBoxItem and returns that row's Item. It
             // returns null when the source is not inside a row.
             Item ItemAt(object source) => source is DependencyObject node && ItemsControl.ContainerFromElement(list, node) is ListBoxItem row ? row.DataContext as Item : null;
             // Right-clicking an unselected row makes it the only selection, so the menu acts on
             // that row. Right-clicking inside the selection keeps a multi-selection.
-            list.PreviewMouseRightButtonDown += (s, e) => { if (e.OriginalSource is DependencyObject node && ItemsControl.ContainerFromElement(list, node) is ListBoxItem row && !row.IsSelected) { list.UnselectAll(); row.IsSelected = true; } };
-            list.MouseRightButtonUp += (s, e) => { var menu = MoreMenu(); menu.PlacementTarget = list; menu.Placement = PlacementMode.MousePoint; menu.IsOpen = true; e.Handled = true; };
-            var dragStart = new Point(-1, -1);
-            Item dragItem = null;
+            list.PreviewMouseRightButtonDown += scope.RightDown;
+            list.MouseRightButtonUp += scope.RightUp;
             // Every left press records the start point and the row under the mouse for a possible
-            // drag.
-            list.PreviewMouseLeftButtonDown += (s, e) => { dragStart = e.GetPosition(list); dragItem = ItemAt(e.OriginalSource); };
-            // A drag starts only once the pointer moves past the system minimum on either axis.
-            // dragItem is cleared first, so one press starts at most one drag. The private
-            // "SequenceInternal" format tells a reorder apart from other drops.
-            list.PreviewMouseMove += (s, e) => { if (e.LeftButton != MouseButtonState.Pressed || dragItem == null) return; var now = e.GetPosition(list); if (Math.Abs(now.X - dragStart.X) < SystemParameters.MinimumHorizontalDragDistance && Math.Abs(now.Y - dragStart.Y) < SystemParameters.MinimumVerticalDragDistance) return; var dragged = dragItem; dragItem = null; DragDrop.DoDragDrop(list, new DataObject("SequenceInternal", dragged), DragDropEffects.Move); };
+            // drag; the private "SequenceInternal" format tells a reorder apart from other drops.
+            list.PreviewMouseLeftButtonDown += scope.LeftDown;
+            list.PreviewMouseMove += scope.DragMove;
             list.AllowDrop = true;
             // Only the private format is claimed; other data such as dropped files is left
             // unhandled here.
             list.DragOver += (s, e) => { if (e.Data.GetDataPresent("SequenceInternal")) { e.Handled = true; e.Effects = DragDropEffects.Move; } };
-            // Dropping outside a row, or onto the dragged row itself, leaves the order unchanged;
-            // anything else goes to Relocate.
-            list.Drop += (s, e) => { var moved = e.Data.GetData("SequenceInternal") as Item; var target = ItemAt(e.OriginalSource); if (moved == null || target == null || moved == target) return; Relocate(moved, target); e.Handled = true; };
-            // Ctrl+Alt+V copies the original names and Enter opens the current file. Both are
-            // marked handled so the ListBox does not also process the key.
-            list.PreviewKeyDown += (s, e) => { if (Keyboard.Modifiers == (ModifierKeys.Control | ModifierKeys.Alt) && e.Key == VirtualKey.V) { CopyOriginalNames(false); e.Handled = true; } else if (e.Key == VirtualKey.Enter) { OpenCurrent(); e.Handled = true; } };
+            list.Drop += scope.Drop;
+            // Space checks or unchecks the highlighted rows.
+            list.PreviewKeyDown += scope.KeyDown;
             ScrollViewer.SetVerticalScrollBarVisibility(list, ScrollBarVisibility.Visible);
             listArea.Children.Add(list);
             // blank shares the list's grid cell and is drawn above it; it holds the empty-state
             // content.
             blank = new Grid(); listArea.Children.Add(blank);
             var pick = Btn("选择文件", OpenFiles, "fileplus", "primary", null, "press"); pick.Width = 123; pick.Height = 40;
-            var empty = Stack(Brand("art", 224),
+            var empty = scope.empty = Stack(Brand("art", 224),
                 Margin(T("拖入文件或文件夹", 20, "ink", true), 0, 12, 0, 7), T("也可以按 Ctrl + V 粘贴文件", 13, "sub"),
                 Margin(Row(pick, Margin(Btn("试用示例", Demo, null, "link", null, "press"), 15, 0, 0, 0)), 0, 24, 0, 0));
             foreach (FrameworkElement child in empty.Children) child.HorizontalAlignment = HorizontalAlignment.Center;
@@ -373,6 +342,7 @@ namespace RenameStudio {
             // Each child's max width is the blank width minus 190, but never below 160. A width of
             // 500 gives 310; a width of 300 gives 160.
             blank.SizeChanged += (s, e) => { foreach (FrameworkElement child in empty.Children) child.MaxWidth = Math.Max(160, blank.ActualWidth - 190); };
+            blank.SizeChanged += scope.Resized;
             var content = Docked(all, scrollDock, listArea);
             return new Grid { Children = { content } };
         }

@@ -81,8 +81,9 @@ namespace RenameStudio
 
 	            target.ToolTip = f.Error != "" ? f.Error : f.Next + (f.Link != "" ? "\n跟随 " + Path.GetFileName(f.Link) : "");
 
-	            // The tick box reports its new state through pick together with the item.
-	            var check = Margin(Tick("", f.Use, b => pick(f, b)), 28, 0, 0, 0);
+	            // The tick box reports its new state to the row's own scope.
+	            var scope = new RowScope { f = f, owner = this };
+	            var check = Margin(Tick("", f.Use, scope.SetUse), 28, 0, 0, 0);
 
 	            var statusContent = Row(
 	                Margin(new Border { Width = 5, Height = 5, Background = BrushOf(f.Error != "" ? "danger" : !f.Use ? "muted" : f.Changed ? "leaf" : "line") }, 0, 0, 7, 0),
@@ -112,13 +113,13 @@ namespace RenameStudio
 	            {
 	                // Other layouts give each name its own cell, with an arrow glyph between the
 	                // original and the new name.
-	                var originalCell = GridOf("23 *", icon, Text(origin));
+	                var originalCell = GridOf("23 *", icon, scope.Clip(origin));
 	                originalCell.ToolTip = original;
 	                row = GridOf(Columns,
 	                    check, number,
 	                    Margin(originalCell, 0, 7, 6, 7),
 	                    Glyph("next", 12, "muted"),
-	                    Margin(Text(target), 0, 7, 14, 7),
+	                    Margin(scope.Clip(target), 0, 7, 14, 7),
 	                    statusContent);
 	                row.MinHeight = 44;
 	            }
@@ -271,6 +272,10 @@ namespace RenameStudio
             /// otherwise, so one title hit plus one index-only hit scores 9; OrderByDescending is
             /// stable, so ties keep the order of All.
             /// </summary>
+            internal sealed class Topic { public string Id, Group, Title, Intro, Tags, Index, Related; public Section[] Sections; }
+            internal sealed class Section { public string Kind, Label, Text, Expected; public Rule[] Steps; }
+            public static Dictionary<string, Topic> ById { get { return All.ToDictionary(x => x.Id); } }
+            public static bool Has(string text, string term) { return text != null && text.IndexOf(term, StringComparison.OrdinalIgnoreCase) >= 0; }
             public static Topic[] Search(string query)
             {
                 var terms = query.Split(new char[0], StringSplitOptions.RemoveEmptyEntries);

@@ -22,7 +22,6 @@ using System.Windows.Automation.Peers;
 using System.Windows.Automation.Provider;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
-using System.Windows.Ime;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Media.Effects;
@@ -364,7 +363,7 @@ namespace RenameStudio
 						live.SoundEnabled = SoundOn.IsChecked == true;
 						live.SoundVolume = (int)Level.Value;
 					}
-					studio.SavePrefs();
+					studio.cfg.Save();
 					if (!onlyModels) Sounds.Configure(live.SoundEnabled, live.SoundVolume);
 				}
 				catch

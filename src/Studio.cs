@@ -335,21 +335,16 @@ namespace RenameStudio
         /// 2 to Files, Recursive and Folder.
         /// </summary>
         FolderScope ChooseScope() {
-            FolderScope scope = FolderScope.Ask;
             Window w = Dialog("如何添加文件夹", 506, 274, "import");
             w.MinWidth = 465;
             ComboBox pick = Combo(new[] { "仅当前层的文件", "所有文件（包含子目录）", "文件夹本身" }, 0);
-            TextBlock note = Note("");
-            void Describe() {
-                note.Text = pick.SelectedIndex == 0 ? "只添加文件夹内的直接文件" :
-                    pick.SelectedIndex == 1 ? "递归加入子文件夹中的全部文件" : "把选定文件夹本身作为待处理项目";
-            }
-            pick.SelectionChanged += (s, a) => Describe();
-            Describe();
-            DialogBody(w, Stack(pick, note), Btn("取消", w.Close, null, "link", null, "cancel"),
-                Btn("添加到列表", () => { scope = new[] { FolderScope.Files, FolderScope.Recursive, FolderScope.Folder }[pick.SelectedIndex]; w.Close(); }, null, "primary", null, "press"));
+            ScopeDialog scope = new ScopeDialog { note = Note(""), pick = pick, w = w };
+            pick.SelectionChanged += scope.PickChanged;
+            scope.ShowNote();
+            DialogBody(w, Stack(pick, scope.note), Btn("取消", w.Close, null, "link", null, "cancel"),
+                Btn("添加到列表", scope.Confirm, null, "primary", null, "press"));
             w.ShowDialog();
-            return scope;
+            return scope.scope;
         }
 
         async System.Threading.Tasks.Task Import(string[] paths, FolderScope scope = FolderScope.Ask) {
@@ -357,56 +352,7 @@ namespace RenameStudio
             if (busy || paths.Length == 0) return;
             List<string> bad = new List<string>();
             if (await PreviewTask("取消导入", "正在读取文件…", "已取消导入 · 原列表已保留",
-                token => {
-                    System.Threading.Tasks.Task task = System.Threading.Tasks.Task.Run(() => {
-                    List<Item> found = new List<Item>();
-                    // Built from the current list, so paths already listed, or repeated in this
-                    // batch, are compared case-insensitively and skipped silently.
-                    HashSet<string> known = new HashSet<string>(data.Select(f => f.PathName), Engine.CI);
-                    foreach (string path in paths) {
-                        token.ThrowIfCancellationRequested();
-                        FileAttributes attrs;
-                        bool info = Engine.TryInfo(path, out attrs);
-                        // Paths that cannot be read, and reparse points such as links, are
-                        // reported rather than added.
-                        if (!info || (attrs & FileAttributes.ReparsePoint) != 0) bad.Add(path + "\n  访问权限不足、路径已不存在，或不支持该类型");
-                        else if (File.Exists(path)) { if (known.Add(path)) found.Add(Item.Make(path, false, attrs)); }
-                        else if (Directory.Exists(path)) {
-                            // A folder with scope Ask makes the worker thread block until the user
-                            // picks a scope on the UI thread. A cancelled choice returns from the
-                            // worker without building a new list.
-                            FolderScope asked = scope == FolderScope.Ask ? Dispatcher.Invoke(() => ChooseScope()) : scope;
-                            if (asked == FolderScope.Ask) return;
-                            if (asked == FolderScope.Folder) { if (known.Add(path)) found.Add(Item.Make(path, true, attrs)); }
-                            else {
-                                int added = 0;
-                                Engine.EnumerateFiles(path, recursive: asked == FolderScope.Recursive, stop: delegate {
-                                    bool cancel = false;
-                                    try { token.ThrowIfCancellationRequested(); } catch (OperationCanceledException) { cancel = true; }
-                                    // Enumeration stops on cancellation, or once the found count
-                                    // reaches MaximumFilesPerImport when that setting is positive.
-                                    // The count covers the whole batch, not just this folder.
-                                    return cancel || cfg.MaximumFilesPerImport > 0 && found.Count >= cfg.MaximumFilesPerImport;
-                                }).ForEach(file => {
-                                    string pathName = Path.Combine(path, file);
-                                    FileAttributes child;
-                                    if (known.Add(pathName) && Engine.TryInfo(pathName, out child)) {
-                                        found.Add(Item.Make(pathName, false, child));
-                                        added++;
-                                    }
-                                });
-                                // A folder that adds nothing, because it is empty, already listed
-                                // or cut off by the limit, is reported.
-                                if (added == 0) bad.Add(path + "\n  所选范围内没有可加入的文件");
-                             }
-                         }
-                        else bad.Add(path + "\n  路径已不存在");
-                    }
-                    // New items are sorted by name before being appended, and the existing items
-                    // keep their order ahead of them.
-                    Engine.SortLike(found, Comparer<Item>.Create((a, b) => string.Compare(a.Name, b.Name, StringComparison.OrdinalIgnoreCase)));
-                    preview = data.Concat(found).ToList();
-                }, token); return task; }
+                token => new AddJob { paths = paths, bad = bad, scope = scope, owner = this }.Load(token)
             ) && bad.Count > 0) Info("未加入 " + bad.Count + " 项，前五项如下\n" + string.Join("\n", bad.Take(5)));
         }
 

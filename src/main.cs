@@ -139,4 +139,46 @@ namespace RenameStudio
             return item;
         }
     }
+
+    public partial class Studio
+    {
+        /// <summary>
+        /// A second launch hands its paths to the running window through the inbox and exits. The
+        /// first one creates the application with its resources, opens the window, imports the
+        /// paths it was given and polls the gate for later launches while it runs.
+        /// </summary>
+        [STAThread]
+        static void Main(string[] args)
+        {
+            // The Explorer entry runs "<exe>" --add "%1"; every path after --add is imported.
+            string[] files = args.SkipWhile(a => a != "--add").Skip(1).ToArray();
+            using (var gate = new InstanceGate())
+            {
+                if (gate.Redirect(ref files)) return;
+                var app = new Application { ShutdownMode = ShutdownMode.OnMainWindowClose };
+                app.Resources[typeof(Window)] = new Style(typeof(Window)) { Setters = { new Setter(Control.FontFamilyProperty, new System.Windows.Media.FontFamily("Microsoft YaHei UI")) } };
+                app.Resources["StudioMenu"] = new Style(typeof(ContextMenu));
+                app.Resources["SoundSlider"] = new Style(typeof(Slider));
+                // The list virtualizes its rows, so the template keeps the items presenter inside
+                // a scroll viewer that scrolls by item container.
+                app.Resources["FilePreviewTemplate"] = XamlReader.Parse("<ControlTemplate xmlns='http://schemas.microsoft.com/winfx/2006/xaml/presentation' TargetType='ListBox'>" +
+                    "<ScrollViewer Focusable='False' CanContentScroll='True' Padding='{TemplateBinding Padding}'><ItemsPresenter/></ScrollViewer></ControlTemplate>");
+                using (Stream data = typeof(Studio).Assembly.GetManifestResourceStream("Studio.Icon"))
+                    icon = new System.Windows.Media.Imaging.IconBitmapDecoder(data, System.Windows.Media.Imaging.BitmapCreateOptions.None, System.Windows.Media.Imaging.BitmapCacheOption.OnLoad);
+                Studio window = new Studio();
+                app.MainWindow = window;
+                var poll = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromMilliseconds(300) };
+                // A wake that arrives while a task runs is kept in receiving until the window is
+                // free again.
+                poll.Tick += delegate
+                {
+                    if (gate.Woken()) window.receiving = true;
+                    if (window.receiving && !window.busy) { window.receiving = false; window.Receive(); }
+                };
+                poll.Start();
+                window.Loaded += async delegate { if (files.Length > 0) await window.Import(files); };
+                app.Run(window);
+            }
+        }
+    }
 }

@@ -105,7 +105,7 @@ namespace RenameStudio {
 		void Replacement(StackPanel p, Rule r, UIElement actions, Button reset) {
 			var opts = Row();
 			void Option(UIElement x) => opts.Children.Add(x);
-			Border Count() => Input("字符数", Bind(r.Y, "1", v => r.Y = v));
+			Border Count() => Input("字符数", Bind(r.N, "1", v => r.N = v));
 			var range = Input("查找范围", Pick(Engine.Finds, r.Mode, i => r.Mode = i));
 			var to = Bind(r.B, "留空即删除匹配内容", v => r.B = v);
 			RegexGuide regex = null;
@@ -257,14 +257,15 @@ namespace RenameStudio {
 			var startRow = Tick("从高亮行开始", manualStart, v => manualStart = v, false);
 			var modeHint = T("", 12, "accent", true);
 			var detail = Note("");
-			var area = Text(manualInput, "每行一个新名，或粘贴两列", v => { manualInput = v; UpdateHint(); Refresh(); });
+			var manual = new ar { oz = this, modeHint = modeHint, detail = detail, start = startRow };
+			var area = manual.area = Text(manualInput, "每行一个新名，或粘贴两列", v => { manual.SetInput(v); UpdateHint(); Refresh(); });
 			area.AcceptsReturn = true; area.Height = 94; area.VerticalContentAlignment = VerticalAlignment.Top; area.VerticalScrollBarVisibility = ScrollBarVisibility.Auto; area.HorizontalScrollBarVisibility = ScrollBarVisibility.Auto;
 			void UpdateHint() {
 				string ext = Path.GetExtension(data.FirstOrDefault()?.Name ?? "");
 				// Without Multiline, $ matches only at the end of the text, so only the last line
 				// is checked. "a\nb.txt" matches, but "a.txt\nb" does not. Ticking the extension
 				// option skips this check.
-				bool full = !manualFull && new Regex(@"\.[^/\r\n.]{1,8}$").IsMatch(area.Text ?? "");
+				bool full = !manualFull && new Regex(@"\.[^/\r\n.]{1,8}$").IsMatch(manual.area?.Text ?? "");
 				modeHint.Text = full ? "新名已包含扩展名" : manualFull ? "包含扩展名" : "不含扩展名";
 				// The extension comes from the first item only. With "photo.jpg" first and no
 				// extension typed, the note names ".jpg". With no extension found, or the
@@ -273,11 +274,9 @@ namespace RenameStudio {
 			}
 			UpdateHint();
 			var status = Stack(modeHint, Margin(detail, 0, 5, 0, 1), Row(fullName, Margin(startRow, 17, 0, 0, 0)));
-			// The extract button joins all names with CRLF, copies them to the clipboard, fills
-			// the box and ticks start-at-highlighted-row. The fill button goes on only if
-			// RestorePreview returns true; it then sets preview to the current names and mode to
-			// 4.
-			var tools = PairFields(Btn("提取原名", () => { var text = string.Join("\r\n", data.Select(x => x.Name)); Clipboard.SetText(text); area.Text = manualInput = text; area.CaretIndex = area.Text.Length; startRow.IsChecked = manualStart = true; UpdateHint(); Refresh(); Say(data.Count + " 行已填入高亮位置", toast: true); }, null, "border", null, "press"), Btn("填入预览", () => { if (!RestorePreview()) return; preview = data.Select(x => x.Name).ToList(); mode = 4; startRow.IsChecked = manualStart = true; manualInput = area.Text; UpdateHint(); Refresh(); }, null, "soft", null, "paste"));
+			// The extract button fills the box with the targets' current names, one per line. The
+			// fill button reads the box into manual names for the targets.
+			var tools = PairFields(Btn("提取原名", manual.FillArea, null, "border", null, "press"), Btn("填入预览", manual.Paste, null, "soft", null, "paste"));
 			var files = PairFields(Btn("导入名单", ImportNames, null, "link", null, "press"), Btn("导出列表", ExportNames, null, "link", null, "press"));
 			p.Children.Add(GridOf("310 20 * 20 192", status, null, area, null, Stack(tools, Margin(files, 0, 10, 0, 0))));
 			p.Children.Add(Options(T("双击新名可单独编辑，也可从 Excel 粘贴一列新名或两列对照名单。", 12, "sub", false), reset));
@@ -314,15 +313,12 @@ namespace RenameStudio {
 				if (pick.SelectedIndex >= 0) { title.Text = pick.SelectedItem.ToString(); desc.Text = TemplateDetails(cfg.Templates[pick.SelectedItem.ToString()]); }
 				else desc.Text = "选择已保存的规则模板后可查看详情和操作。";
 			}
-			pick.SelectionChanged += (src, hit) => Describe();
-			Describe();
-			// Sets mode to 2 after loading. Apply's result decides between showing the rename
-			// preview and rebuilding the editor.
-			var apply = Btn("应用模板", () => { if (pick.SelectedIndex < 0) return; RestorePreview(); LoadTemplate(cfg.Templates[pick.SelectedItem.ToString()]); mode = 2; var b = Apply(); w.Close(); Refresh(); if (b) Preview(ContentTab.Rename); else Editor(); }, null, "soft", null, "press"); apply.Name = "ApplyTemplate";
-			var export = Btn("导出", ExportTemplates, null, "link", null, "press");
-			// After a delete, the editor is rebuilt only when the open rules are the template
-			// draft; otherwise the list is just refreshed.
-			var delete = Btn("删除", () => { if (pick.SelectedIndex < 0) return; var name = pick.SelectedItem.ToString(); if (Ask("删除模板？", "确认删除模板「" + name + "」？") != MessageBoxResult.OK) return; RestorePreview(); cfg.Templates.Remove(name); cfg.Save(); w.Close(); if (rules == templateDraft) Editor(); else Refresh(); Say("已删除模板", toast: true); }, null, "danger", null, "press");
+			var scope = new TemplatesScope { desc = desc, pick = pick, owner = this, w = w, title = title };
+			pick.SelectionChanged += scope.PickChanged;
+			scope.ShowDetails();
+			var apply = Btn("应用模板", scope.Apply, null, "soft", null, "press"); apply.Name = "ApplyTemplate";
+			var export = Btn("导出", scope.Export, null, "link", null, "press");
+			var delete = Btn("删除", scope.Remove, null, "danger", null, "press");
 			apply.IsEnabled = export.IsEnabled = delete.IsEnabled = names.Length != 0;
 			var body = Stack(Field("已保存的模板", pick), desc, Row(apply, export, delete), Margin(Line(), 0, 15, 0, 12));
 			// Modes 1 and 4 have no savable rule set, so the save field is replaced by a note.
@@ -331,22 +327,15 @@ namespace RenameStudio {
 				body.Children.Add(Field("将当前规则另存为", title));
 				body.Children.Add(Note(TemplateDetails(TemplateCopy()) + "\n仅保存规则和参数，不包含文件、手动名称及密钥。"));
 			} else body.Children.Add(Note(mode == 1 ? "选择「生成本地规则」的处理方式，生成后可直接存为模板。" : "逐项生成的名称和手动输入的名称无法存为规则模板。"));
-			// Offered only when earlier rules were stored. Each rule goes through
-			// Engine.Normalize, editing returns to the first rule, and mode is set to 0.
-			if (storedRules.Count > 0) body.Children.Insert(0, Margin(Btn("载入上次执行的规则", () => { RestorePreview(); rules = storedRules.Select(Engine.Normalize).ToList(); current = 0; ClearError(); RefreshVerification(); mode = 0; Apply(); w.Close(); Refresh(); Preview(ContentTab.Rule, false); Say("已载入上次执行的规则"); }, null, "soft", null, "press"), 0, 0, 0, 12));
-			var import = Btn("导入并预览", () => { if (!ImportTemplates()) return; w.Close(); }, null, "border", null, "press");
-			var save = Btn("保存当前规则", () => {
-				var name = title.Text.Trim();
-				if (name == "") return;
-				// A confirmation is asked only when the name already exists. Refusing it leaves
-				// the dialog open.
-				if (cfg.Templates.ContainsKey(name) && Ask("覆盖模板？", "模板「" + name + "」已存在，确认覆盖？") != MessageBoxResult.OK) return;
-				cfg.Templates[name] = TemplateCopy(); lastTemplate = name; cfg.Save(); Say("模板已保存", toast: true); w.Close(); Editor();
-			}, null, "primary", null, "press");
+			// Offered only when earlier rules were stored: the rules of the last executed batch.
+			if (storedRules.Count > 0) body.Children.Insert(0, Margin(Btn("载入上次执行的规则", scope.Restore, null, "soft", null, "press"), 0, 0, 0, 12));
+			var import = Btn("导入并预览", scope.Import, null, "border", null, "press");
+			// Saving asks before it replaces a template of the same name, and the dialog stays
+			// open when that is refused.
+			var save = scope.save = Btn("保存当前规则", scope.SaveAs, null, "primary", null, "press");
 			save.IsEnabled = false;
-			// The handler is attached after Describe has already filled the title, so save stays
-			// disabled until the title text changes again.
-			title.TextChanged += (src, hit) => save.IsEnabled = title.Text.Trim().Length > 0;
+			// Save stays disabled until a title is typed.
+			title.TextChanged += scope.TitleChanged;
 			Visible(save, canSave);
 			DialogBody(w, body, import, save);
 			w.ShowDialog();
