@@ -3,6 +3,7 @@ using System.IO;
 using RenameStudio;
 using Xunit;
 
+[Collection("disk")]
 public class SettingsTests
 {
     [Fact]
