@@ -402,7 +402,7 @@ namespace RenameStudio
             };
             internal sealed class Topic { public string Id, Group, Title, Intro, Tags, Index, Related; public Section[] Sections; }
             internal sealed class Section { public string Kind, Label, Text, Expected; public Rule[] Steps; }
-            public static Dictionary<string, Topic> ById { get { return All.ToDictionary(x => x.Id); } }
+            public static readonly Dictionary<string, Topic> ById = All.ToDictionary(x => x.Id);
             public static bool Has(string text, string term) { return text != null && text.IndexOf(term, StringComparison.OrdinalIgnoreCase) >= 0; }
             public static Topic[] Search(string query)
             {
