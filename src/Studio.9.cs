@@ -151,7 +151,7 @@ namespace RenameStudio
             /// Frozen geometry is immutable and can be shared by every Symbol drawing the same
             /// icon.
             /// </summary>
-            private static Geometry PathData(string value)
+            internal static Geometry PathData(string value)
             {
                 if (string.IsNullOrEmpty(value))
                 {
