@@ -13,8 +13,7 @@ Three requests are understood, told apart by their messages:
 - the rules prompt (system text is the program's rule grammar) gets a JSON array of rules built
   from the instruction, one step per clause, or [] when any clause is not understood;
 - the names prompt (user text is {"instruction","startIndex","names":[{"id","name"}]}) gets one
-  {"id","name"} per input: the instruction's rules applied to the name when it has any, otherwise
-  a tidied name (separators to spaces, spaces collapsed, trimmed).
+  {"id","name"} per input: the name tidied (separators to spaces, spaces collapsed, trimmed).
 """
 import json
 import re
@@ -27,7 +26,6 @@ NUMBERS = {"一": 1, "两": 2, "二": 2, "三": 3, "四": 4, "五": 5, "六": 6,
 PAIRS = {'"': '"', "'": "'", "“": "”", "‘": "’", "「": "」", "『": "』"}
 WORDS = {"空格": " ", "下划线": "_", "连字符": "-", "横线": "-", "短横线": "-", "点": ".", "空": "", "空白": "", "无": ""}
 SORTS = {"名称": "name", "文件名": "name", "大小": "size", "修改时间": "modified", "修改日期": "modified", "创建时间": "created", "创建日期": "created"}
-BRACKETS = r"\[[^\]]*\]|【[^】]*】|\([^)]*\)|（[^）]*）|\{[^}]*\}|《[^》]*》"
 
 
 def count(s):
@@ -136,67 +134,15 @@ def rules_for(text):
     return rules
 
 
-def apply(r, s, index):
-    """A subset of the program's rule engine, enough for the rules above; index counts from 0."""
-    k = r["Kind"]
-    if k in ("number", "insert") and r.get("Mode", 1) != 0:
-        w = int(r["Width"]) if r.get("Width") else 0
-        seq = str(int(r["Start"]) + int(r["Step"]) * index).rjust(w, "0")
-        return seq if k == "number" else (seq + s if r["Pos"] == 0 else s + seq)
-    if k == "insert":
-        return r["A"] + s if r["Pos"] == 0 else s + r["A"]
-    if k == "clean":
-        s = {1: s.lower(), 2: s.upper()}.get(r.get("Mode", 0), s)  # 3/4 (繁简) need a table; left as is
-        for flag, pattern, to in (("Brackets", BRACKETS, ""), ("Digits", r"\d", ""), ("Spaces", r"\s+", ""), ("Join", r"([_-])\1+", r"\1")):
-            if r.get(flag):
-                s = re.sub(pattern, to, s)
-        return s.strip() if r.get("Trim") else s
-    mode, a, b = r.get("Mode", 0), r.get("A", ""), r.get("B", "")
-    if mode in (1, 2):
-        n = int(r["N"])
-        return (b + s[n:] if n < len(s) else b) if mode == 1 else (s[:-n] + b if n < len(s) else b)
-    if mode in (4, 5):
-        at = (s.lower().find(a.lower()) if r.get("Ignore") else s.find(a)) if a else -1
-        if at < 0:
-            return s
-        return s[:at + len(a)] + b if mode == 4 and at + len(a) < len(s) else b + s[at:] if mode == 5 and at > 0 else s
-    if not a:
-        return s
-    flags = re.IGNORECASE if r.get("Ignore") else 0
-    return re.sub(re.escape(a), lambda _: b, s, count=1 if r.get("First") else 0, flags=flags)
-
-
 def tidy(s):
     """Separators to single spaces, runs of hyphens to one, then trimmed."""
     s = re.sub(r"[\s_.]+", " ", s)
     return re.sub(r"-{2,}", "-", s).strip(" -")
 
 
-def valid(name, fallback):
-    """Keeps the name acceptable to the program's Invalid check: no bad characters, no trailing
-    dot or space, not empty, not a reserved device name."""
-    name = re.sub(r'[<>:"/\\|?*\x00-\x1f]', "", name).rstrip(" .")[:200]
-    if not name.strip():
-        name = fallback
-    if re.match(r"(?i)^(CON|PRN|AUX|NUL|COM[0-9¹²³]|LPT[0-9¹²³]|CONIN\$|CONOUT\$) *(\.|$)", name):
-        name += "_"
-    return name
-
-
 def names_for(data):
-    rules = rules_for(str(data.get("instruction", "")))
-    out = []
-    for entry in data["names"]:
-        stem = str(entry["name"])
-        if rules:
-            new = stem
-            for r in rules:
-                new = apply(r, new, int(entry["id"]) - 1)
-            new = re.sub(r"\s{2,}", " ", new).strip()
-        else:
-            new = tidy(stem)
-        out.append({"id": entry["id"], "name": valid(new, valid(tidy(stem), "file"))})
-    return out
+    """Each input name tidied; a name that tidies to nothing is kept as it was."""
+    return [{"id": entry["id"], "name": tidy(str(entry["name"])) or str(entry["name"])} for entry in data["names"]]
 
 
 def answer(system, user):
