@@ -258,7 +258,7 @@ namespace RenameStudio {
 			var modeHint = T("", 12, "accent", true);
 			var detail = Note("");
 			var manual = new ar { oz = this, modeHint = modeHint, detail = detail, start = startRow };
-			var area = manual.area = Text(manualInput, "每行一个新名，或粘贴两列", v => { manual.SetInput(v); UpdateHint(); Refresh(); });
+			var area = manual.area = Text(manualInput, "每行一个新名，或粘贴两列", v => { manual.SetInput(v); Refresh(); });
 			area.AcceptsReturn = true; area.Height = 94; area.VerticalContentAlignment = VerticalAlignment.Top; area.VerticalScrollBarVisibility = ScrollBarVisibility.Auto; area.HorizontalScrollBarVisibility = ScrollBarVisibility.Auto;
 			void UpdateHint() {
 				string ext = Path.GetExtension(data.FirstOrDefault()?.Name ?? "");
@@ -272,7 +272,7 @@ namespace RenameStudio {
 				// extension option ticked, the generic note is shown.
 				detail.Text = full ? "已提供扩展名，将替换原有扩展名，不会追加。" : string.IsNullOrEmpty(ext) || manualFull ? "每行对应当前顺序中的一个文件。" : "未包含扩展名时将保留 " + ext + "。";
 			}
-			UpdateHint();
+			manual.ShowMode();
 			var status = Stack(modeHint, Margin(detail, 0, 5, 0, 1), Row(fullName, Margin(startRow, 17, 0, 0, 0)));
 			// The extract button fills the box with the targets' current names, one per line. The
 			// fill button reads the box into manual names for the targets.
