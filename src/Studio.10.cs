@@ -121,7 +121,7 @@ namespace RenameStudio
                 string name = pick.SelectedItem as string;
                 if (name == null || !Ask("移除模板「" + name + "」？", "移除模板", w))
                     return;
-                // The entry is kept so it can be put back. If SavePrefs throws, the in-memory
+                // The entry is kept so it can be put back. If cfg.Save throws, the in-memory
                 // templates are restored to match what was last stored, the exception is rethrown,
                 // and the window stays open.
                 List<Rule> removed = owner.cfg.Templates[name];

@@ -227,14 +227,12 @@ namespace RenameStudio {
             var lens = Margin(Glyph("search", 16, "sub"), 11, 0, 0, 0); lens.HorizontalAlignment = HorizontalAlignment.Left; lens.IsHitTestVisible = false;
             var filterControl = new Grid { VerticalAlignment = VerticalAlignment.Center }; filterControl.Children.Add(search); filterControl.Children.Add(lens);
             AutomationProperties.SetName(search, "筛选文件名");
-            // The combo shows the Sorts names without the leading '按', but the message uses the
-            // untrimmed entry. Changing the sort reorders the list unless the order is manual.
+            // The combo shows the Sorts names without the leading '按'. Changing the sort reorders
+            // the list unless the order is manual.
             order = Combo(Engine.Sorts.Select(x => x.TrimStart('按')), sort, scope.Sort);
             order.ToolTip = "勾选项按完整列表的当前顺序编号，筛选仅影响显示";
             AutomationProperties.SetName(order, "文件排序");
             counter = T("0", 14, "sub");
-            // more is declared early so its own click lambda can pass the button as the popup
-            // anchor.
             var more = (Button)null;
             addFiles = Btn("添加文件", OpenFiles, "fileplus", "soft", "Ctrl + O", "press");
             addFiles.Height = 34; addFiles.Padding = M(10, 4, 10, 4);

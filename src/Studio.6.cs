@@ -267,13 +267,6 @@ namespace RenameStudio
             static Section Key(string key, string text) { return new Section { Kind = "key", Label = key, Text = text }; }
             static Section Try(string sample, string expected, params Rule[] rules) { return new Section { Kind = "try", Label = "试一试", Text = sample, Expected = expected, Steps = rules }; }
             /// <summary>
-            /// Splitting with an empty separator array splits on any whitespace, so a blank query
-            /// returns All unchanged; otherwise every term must appear in Index, and topics are
-            /// ranked by summing 8 per term found in Title, 4 per term found in Tags, and 1
-            /// otherwise, so one title hit plus one index-only hit scores 9; OrderByDescending is
-            /// stable, so ties keep the order of All.
-            /// </summary>
-            /// <summary>
             /// Index joins the title, intro, tags and every section's label, text and expected
             /// result with spaces.
             /// </summary>
@@ -404,6 +397,13 @@ namespace RenameStudio
             internal sealed class Section { public string Kind, Label, Text, Expected; public Rule[] Steps; }
             public static readonly Dictionary<string, Topic> ById = All.ToDictionary(x => x.Id);
             public static bool Has(string text, string term) { return text != null && text.IndexOf(term, StringComparison.OrdinalIgnoreCase) >= 0; }
+            /// <summary>
+            /// Splitting with an empty separator array splits on any whitespace, so a blank query
+            /// returns All unchanged; otherwise every term must appear in Index, and topics are
+            /// ranked by summing 8 per term found in Title, 4 per term found in Tags, and 1
+            /// otherwise, so one title hit plus one index-only hit scores 9; OrderByDescending is
+            /// stable, so ties keep the order of All.
+            /// </summary>
             public static Topic[] Search(string query)
             {
                 var terms = query.Split(new char[0], StringSplitOptions.RemoveEmptyEntries);

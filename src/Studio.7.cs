@@ -176,7 +176,7 @@ sealed partial class HelpWindow : Window
             updating = true; Query.Clear(); updating = false;
             Filter(false);
         }
-        else Filter(false);
+        else Render();
     }
 
     void GoBack()

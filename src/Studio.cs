@@ -332,7 +332,7 @@ namespace RenameStudio
 
         /// <summary>
         /// Returns Ask when the dialog is closed or cancelled; the add button maps list index 0, 1,
-        /// 2 to Files, Recursive and Folder.
+        /// 2 to Current, All and Folder.
         /// </summary>
         FolderScope ChooseScope() {
             Window w = Dialog("如何添加文件夹", 506, 274, "import");

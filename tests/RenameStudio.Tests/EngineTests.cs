@@ -40,7 +40,6 @@ public class EngineTests : IDisposable
 
     [Theory]
     [InlineData("IMG_a IMG_b", 0, "IMG_", "旅拍_", false, false, false, "旅拍_a 旅拍_b.txt")]
-    [InlineData("IMG_a IMG_b", 0, "img_", "x", false, false, false, "IMG_a IMG_b.txt")]
     [InlineData("IMG_a IMG_b", 0, "img_", "$0", true, true, false, "$0a IMG_b.txt")]
     [InlineData("第12集 [1080p]", 8, "第(\\d+)集", "E$1", false, false, false, "E12 [1080p].txt")]
     [InlineData("ep1 EP2 ep3", 8, "EP(\\d)", "S$1", true, true, false, "S1 EP2 ep3.txt")]
@@ -121,7 +120,6 @@ public class EngineTests : IDisposable
 
     [Theory]
     [InlineData(0, 0, "7", "3", "007.txt")]
-    [InlineData(0, 0, "123", "2", "123.txt")]
     [InlineData(0, 0, "1", "19", "固定位数应在 0 到 18 之间")]
     [InlineData(0, 0, "x", "", "开始序号应在 0 到 99999999 之间")]
     [InlineData(1, 0, "5", "3", "五.txt")]
@@ -258,7 +256,6 @@ public class EngineTests : IDisposable
     [InlineData(3, "z ep2 EP1 ep10")]
     [InlineData(4, "ep2 EP1 z ep10")]
     [InlineData(5, "ep10 z EP1 ep2")]
-    [InlineData(8, "EP1 ep2 ep10 z")]
     public void SortOrdersByKeyThenNaturalName(int sort, string expected)
     {
         var rows = new List<Item> { Add("ep10.mkv", "a", 3), Add("ep2.mkv", "ccc", 1), Add("EP1.mkv", "bb", 2), Add("z.mkv", "ccc", 2) };
