@@ -453,6 +453,9 @@ namespace RenameStudio
                 catch (RegexMatchTimeoutException) { throw new Exception("正则匹配超时，请简化表达式"); }
                 catch (Exception e) { f.Error = e.Message; }
             }
+            // A row in use that failed keeps its name, so its path is not freed for the row that
+            // targets it.
+            foreach (var f in rows) if (f.Use && f.Error != "" && seen.TryGetValue(f.PathName, out var author) && author != f && author.Error == "") author.Error = "目标已存在";
             // Any row in use under a used folder row conflicts with it; whichever of the two
             // changes gets the error, overwriting earlier ones.
             if (folders.Count == 0) return;

@@ -65,9 +65,9 @@ namespace RenameStudio
             if (String.IsNullOrWhiteSpace(value.ToString())) throw new Exception("缺少" + Engine.Fields[index]);
             if (value is DateTime date) return date.ToString(format);
             if (value is string[] items) return String.Join(", ", items);
-            // The duration comes in ticks, so 36,000,000,000 ticks is "01-00-00". The hh specifier
-            // prints only the hours part of the value.
-            if (index == 8) return TimeSpan.FromTicks(Convert.ToInt64(value)).ToString("hh\\-mm\\-ss");
+            // The duration comes in ticks, so 36,000,000,000 ticks is "01-00-00". The hours are
+            // counted in full, so 25 hours gives "25-00-00".
+            if (index == 8) { var span = TimeSpan.FromTicks(Convert.ToInt64(value)); return ((long)span.TotalHours).ToString("00") + span.ToString("\\-mm\\-ss"); }
             // Bitrates are divided by 1000 using integer division, so 320500 becomes "320kbps".
             if (index == 9 || index == 10) return (Convert.ToInt64(value) / 1000).ToString() + "kbps";
             return value.ToString();

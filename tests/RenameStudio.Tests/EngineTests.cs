@@ -233,6 +233,9 @@ public class EngineTests : IDisposable
         Engine.Preview(rows, rules, false, CancellationToken.None);
         Assert.Equal(new[] { "b.txt", "c.txt", "e.txt", "g.txt" }, rows.Select(x => x.Next));
         Assert.Equal(new[] { "", "", "目标已存在", "" }, rows.Select(x => x.Error));
+        rows[1].ReadError = "无法读取";
+        Engine.Preview(rows, rules, false, CancellationToken.None);
+        Assert.Equal(new[] { "目标已存在", "无法读取", "目标已存在", "" }, rows.Select(x => x.Error));
     }
 
     [Fact]
