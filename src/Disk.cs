@@ -37,7 +37,7 @@ public static class Disk{
  /// <summary>
  /// The result is cached per path root, so each root is queried once per process.
  /// </summary>
- public static bool IsRemote(string p){return remotes.GetOrAdd(Path.GetPathRoot(p),s=>GetDriveTypeW(s.EndsWith(Path.DirectorySeparatorChar.ToString())?s:s+Path.DirectorySeparatorChar)==4u);}
+ public static bool IsRemote(string p){return remotes.GetOrAdd(Path.GetPathRoot(p),s=>GetDriveTypeW(s.TrimEnd(Path.DirectorySeparatorChar)+Path.DirectorySeparatorChar)==4u);}
  /// <summary>
  /// The fingerprint joins volume, file index, last-write time and size in hex. For example, volume
  /// 1A, index 0:5C, write 1D9:10 and size 0:200 give "1A:0:5C:1D9:10:0:200". An item that is

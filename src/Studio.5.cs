@@ -266,7 +266,7 @@ namespace RenameStudio {
             // Odd sort indexes get the descending icon and even ones the ascending icon; for
             // example, index 3 shows "sortdesc".
             var sorting = scope.sorting = Picker(order, i => i % 2 == 1 ? "sortdesc" : "sort", 110);
-            void SortTip() { var picked = order.Items[order.SelectedIndex].ToString(); sorting.ToolTip = picked == "名称升序" ? null : picked; }
+            void SortTip() { var picked = order.Items[order.SelectedIndex].ToString(); sorting.ToolTip = order.SelectedIndex == 0 ? null : picked; }
             SortTip();
             order.SelectionChanged += (s, e) => SortTip();
             order.SelectionChanged += scope.OrderChanged;
