@@ -1,5 +1,5 @@
 /*
- * Holds the rename and undo record types and the prompt handling for a rename-rules window. The ck
+ * Holds the rename and undo record types and the prompt handling for a rename-rules window. The PromptGuard
  * class guards a one-line prompt box: TextInput and paste events pass through Allow before text is
  * inserted, and every change runs Refresh to redraw the count and toggle the task button.
  * RequestPublicRules posts a checked prompt to an HTTPS endpoint and turns any failure into one
@@ -34,21 +34,21 @@ namespace RenameStudio {
   public List<Change> Moves = new List<Change>();
  }
  public partial class Studio : Window {
-  private sealed partial class ck {
+  private sealed partial class PromptGuard {
    /// <summary>
    /// Over the limit beats a line break, which beats the passed warning. With 5 characters too
    /// many, the count shows the excess of 5 in red. The task button is only changed when
    /// PublicEndpoint is set.
    /// </summary>
    internal void Refresh(string warning = "") {
-    int length = PublicLength(ux.t.Text);
+    int length = PublicLength(ai.box.Text);
     bool over = length > PublicPromptLimit;
-    bool multiline = ux.t.Text.Any(char.IsControl);
+    bool multiline = ai.box.Text.Any(char.IsControl);
     if (over) warning = "已超出 " + (length - PublicPromptLimit) + " 个字符";
     else if (multiline) warning = "请将提示词写在一行内";
     count.Text = (warning == "" ? "" : warning + "   ") + length + " / " + PublicPromptLimit;
     count.Foreground = BrushOf(warning == "" ? "sub" : "danger");
-    if (PublicEndpoint != null) ux.task.IsEnabled = !over && !multiline;
+    if (PublicEndpoint != null) ai.task.IsEnabled = !over && !multiline;
    }
 
    internal bool Allow(string incoming, bool paste) {
@@ -56,8 +56,8 @@ namespace RenameStudio {
     // The selection is replaced, so its length is subtracted. With limit 100, text 98, selection 3
     // and input 5, added is 2 and 100 fits. Input that adds nothing passes even when the box is
     // already over.
-    int added = PublicLength(incoming) - PublicLength(ux.t.SelectedText);
-    if (added <= 0 || PublicLength(ux.t.Text) + added <= PublicPromptLimit) return true;
+    int added = PublicLength(incoming) - PublicLength(ai.box.SelectedText);
+    if (added <= 0 || PublicLength(ai.box.Text) + added <= PublicPromptLimit) return true;
     Refresh(paste ? "粘贴后将超限，未粘贴" : "最多 " + PublicPromptLimit + " 个字符");
     return false;
    }

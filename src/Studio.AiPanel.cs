@@ -42,7 +42,7 @@ namespace RenameStudio {
         var hint=publicMode?"提示词不超过 "+PublicPromptLimit+" 个字符，请合理规划提示词写法。\n例如，删除方括号及其中的内容，再加两位序号。":aiNames?"例如 将中文文件名译成英文":"例如 删除方括号及其中内容，再加两位序号";
         // Typed text writes straight into prompt. Line breaks are allowed only outside public
         // mode.
-        var t=ai.t=Text(prompt,hint,ai.SetPrompt);t.TextWrapping=TextWrapping.Wrap;t.AcceptsReturn=!publicMode;t.VerticalContentAlignment=VerticalAlignment.Top;t.Height=86;
+        var t=ai.box=Text(prompt,hint,ai.SetPrompt);t.TextWrapping=TextWrapping.Wrap;t.AcceptsReturn=!publicMode;t.VerticalContentAlignment=VerticalAlignment.Top;t.Height=86;
         FrameworkElement source;
         if(publicMode) source=GridOf("* Auto",Note(PublicEndpoint==null?"公共 AI 暂未开放":"免费 · 仅生成规则"),Btn("使用说明",ai.Costs,null,"link",null,"open"));
         else if(cfg.Apis.Count>0) source=GridOf("* Auto",Input("模型配置",Combo(cfg.Apis.Select(x=>x.Name),cfg.Active,ai.SetActive)),I("settings","管理模型配置",ai.OpenSettings,"open"));
@@ -59,7 +59,7 @@ namespace RenameStudio {
             var count=T("",12,"sub",false);count.Name="PublicCount";
             // Typed and pasted text is counted in code points against PublicPromptLimit before it
             // is inserted.
-            var guard=new ck{count=count,ux=ai};
+            var guard=new PromptGuard{count=count,ai=ai};
             t.PreviewTextInput+=guard.OnTextInput;
             DataObject.AddPastingHandler(t,guard.OnPasting);
             // Runs once now so the count shows before any edit, then again after every text

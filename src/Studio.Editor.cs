@@ -257,7 +257,7 @@ namespace RenameStudio {
 			var startRow = Tick("从高亮行开始", manualStart, v => manualStart = v, false);
 			var modeHint = T("", 12, "accent", true);
 			var detail = Note("");
-			var manual = new ar { oz = this, modeHint = modeHint, detail = detail, start = startRow };
+			var manual = new ManualScope { owner = this, modeHint = modeHint, detail = detail, start = startRow };
 			var area = manual.area = Text(manualInput, "每行一个新名，或粘贴两列", v => { manual.SetInput(v); Refresh(); });
 			area.AcceptsReturn = true; area.Height = 94; area.VerticalContentAlignment = VerticalAlignment.Top; area.VerticalScrollBarVisibility = ScrollBarVisibility.Auto; area.HorizontalScrollBarVisibility = ScrollBarVisibility.Auto;
 			void UpdateHint() {

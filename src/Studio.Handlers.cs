@@ -25,13 +25,13 @@ namespace RenameStudio
 {
     public partial class Studio : Window
     {
-        private sealed partial class ar
+        private sealed partial class ManualScope
         {
             internal void ShowMode()
             {
                 // A tab anywhere in the input switches to two-column matching by original name;
                 // with no tab, lines fill the targets in order.
-                bool twoColumns = oz.manualInput.Contains("\t");
+                bool twoColumns = owner.manualInput.Contains("\t");
                 modeHint.Text = twoColumns ? "两列 · 按原名匹配" : "单列 · 按列表顺序填入";
                 detail.Text = twoColumns ? "左列填含扩展名的原名或完整路径，右列填新名。不要复制表头。同名文件请用完整路径。" : "按可见勾选项的顺序填入，空行跳过对应项。手动名称优先生效。";
                 // start is shown only in single-column mode.
@@ -42,28 +42,27 @@ namespace RenameStudio
             {
                 // Storing the text and then calling ShowMode keeps the hint and detail text in
                 // step with the current input.
-                oz.manualInput = text;
+                owner.manualInput = text;
                 ShowMode();
             }
 
             internal void FillArea()
             {
-                // Puts one name per line, joined with CRLF, in the order Targets yields. The
-                // NameOf delegate is created on the first call and reused on later calls.
-                area.Text = string.Join("\r\n", oz.Targets().Select(pa ?? (pa = NameOf)));
+                // Puts one name per line, joined with CRLF, in the order Targets yields.
+                area.Text = string.Join("\r\n", owner.Targets().Select(NameOf));
             }
 
             internal string NameOf(Item f)
             {
                 // manualFull chooses the name with its extension; otherwise only the stem is used.
-                return oz.manualFull ? f.Name : f.Stem;
+                return owner.manualFull ? f.Name : f.Stem;
             }
 
             internal void Paste()
             {
                 // The current manualFull and manualStart settings are passed along, so the pasted
                 // text is read with whatever the user last chose.
-                oz.FillPaste(area.Text, oz.manualFull, oz.manualStart);
+                owner.FillPaste(area.Text, owner.manualFull, owner.manualStart);
             }
         }
 
@@ -207,7 +206,6 @@ namespace RenameStudio
             public List<string> bad;
             public FolderScope scope;
             public Studio owner;
-            public Comparison<Item> compare;
 
             /// <summary>
             /// Resolves the roots off the UI thread, asks for a folder scope if needed, walks the
@@ -259,10 +257,9 @@ namespace RenameStudio
                     // are visible.
                     owner.filter = owner.search.Text = "";
                     // Sort index 8 keeps the list's own order, so new items stay appended at the
-                    // end. Any other index re-sorts the whole list, and the comparison delegate is
-                    // created once and reused.
+                    // end. Any other index re-sorts the whole list.
                     if (owner.sort != 8)
-                        owner.data.Sort(compare ?? (compare = Compare));
+                        owner.data.Sort(Compare);
                     // The drop sound plays only when no path failed.
                     if (bad.Count == 0)
                         Sounds.Play("drop");
@@ -829,7 +826,7 @@ namespace RenameStudio
         private sealed class AiScope
         {
             public Studio owner;
-            public TextBox t;
+            public TextBox box;
             public Button task;
 
             internal void ChooseSource(int index)
@@ -872,10 +869,10 @@ namespace RenameStudio
             }
         }
 
-        private sealed partial class ck
+        private sealed partial class PromptGuard
         {
             public TextBlock count;
-            public AiScope ux;
+            public AiScope ai;
         }
     }
 }

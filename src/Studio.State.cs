@@ -81,13 +81,12 @@ namespace RenameStudio
             return w;
         }
 
-        private sealed partial class ar
+        private sealed partial class ManualScope
         {
-            public Studio oz;
+            public Studio owner;
             public TextBox area;
             public TextBlock modeHint, detail;
             public CheckBox start;
-            public Func<Item, string> pa;
         }
 
         partial class HelpWindow
