@@ -33,8 +33,7 @@ namespace RenameStudio {
         internal static void Configure(bool enabled, int percent) {
             lock (gate) {
                 // Disabled forces 0; otherwise clamped, so 150 becomes 100 and -5 becomes 0.
-                int next = enabled ? Math.Max(0, Math.Min(100, percent)) : 0;
-                level = next;
+                level = enabled ? Math.Max(0, Math.Min(100, percent)) : 0;
                 if (level == 0) {
                     last = null; pending = null;
                     // Wakes Pump so it sees level 0, leaves its inner loop and closes every
@@ -45,7 +44,7 @@ namespace RenameStudio {
         }
         internal sealed class Clip { public short[] Samples; public int Rate; public double Gain; }
         internal static Dictionary<string, Clip> ReadBank() {
-            var list = new Dictionary<string, Clip>();
+            var bank = new Dictionary<string, Clip>();
             using (Stream input = typeof(Sounds).Assembly.GetManifestResourceStream("Studio.Audio"))
             using (GZipStream gz = new GZipStream(input, CompressionMode.Decompress))
             using (BinaryReader r = new BinaryReader(gz)) {
@@ -62,7 +61,7 @@ namespace RenameStudio {
                     // s at 24000 Hz or about 0.82 s at 44100 Hz.
                     if (length <= 0 || length > 72000 || length % 2 != 0 || gain > 100) throw new InvalidDataException();
                     byte[] samples = r.ReadBytes(length);
-                    if (samples.Length != length) throw new System.IO.EndOfStreamException();
+                    if (samples.Length != length) throw new EndOfStreamException();
                     short[] wave = new short[length / 2];
                     int value = 0, split = wave.Length;
                     // Low bytes fill the first half and high bytes the second; each pair is a
@@ -71,10 +70,10 @@ namespace RenameStudio {
                     for (int j = 0; j < wave.Length; j++) { value = (value + samples[j] + (samples[j + split] << 8)) & 0xffff; wave[j] = (short)value; }
                     // Gain byte 0..100 maps to 0..5. A repeated name makes Add throw, which ends
                     // Pump before any sound plays.
-                    list.Add(name, new Clip { Samples = wave, Rate = rate, Gain = gain / 20d });
+                    bank.Add(name, new Clip { Samples = wave, Rate = rate, Gain = gain / 20d });
                 }
             }
-            return list;
+            return bank;
         }
         internal static void Play(string name) {
             // Unlocked fast exit; the check is repeated under the lock because Configure may

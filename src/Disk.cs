@@ -26,13 +26,13 @@ public static class Disk{
  /// running or waiting for recovery.
  /// </summary>
  public static string Home=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"RenameStudio");public static string Pending{get{return Path.Combine(Home,"pending.json");}}public static string LogDir{get{return Path.Combine(Home,"History");}}
- public static object Read(string path,Type t){return new JavaScriptSerializer(){MaxJsonLength=64*1024*1024}.Deserialize(File.ReadAllText(path,Encoding.UTF8),t);}
+ public static object Read(string path,Type t){return new JavaScriptSerializer{MaxJsonLength=64*1024*1024}.Deserialize(File.ReadAllText(path,Encoding.UTF8),t);}
  /// <summary>
  /// The data goes to a uniquely named temp file beside the target and is flushed to disk. It is
  /// then swapped in, so an interruption leaves the previous content rather than a half-written
  /// journal.
  /// </summary>
- public static void Save(string path,object data){Directory.CreateDirectory(Path.GetDirectoryName(path));var tmp=path+"."+Guid.NewGuid().ToString("N")+".tmp";var bytes=Encoding.UTF8.GetBytes(new JavaScriptSerializer(){MaxJsonLength=64*1024*1024}.Serialize(data));using(var f=new FileStream(tmp,FileMode.CreateNew,FileAccess.Write,FileShare.None)){f.Write(bytes,0,bytes.Length);f.Flush(true);}if(File.Exists(path))File.Replace(tmp,path,null);else File.Move(tmp,path);}
+ public static void Save(string path,object data){Directory.CreateDirectory(Path.GetDirectoryName(path));var tmp=path+"."+Guid.NewGuid().ToString("N")+".tmp";var bytes=Encoding.UTF8.GetBytes(new JavaScriptSerializer{MaxJsonLength=64*1024*1024}.Serialize(data));using(var f=new FileStream(tmp,FileMode.CreateNew,FileAccess.Write,FileShare.None)){f.Write(bytes,0,bytes.Length);f.Flush(true);}if(File.Exists(path))File.Replace(tmp,path,null);else File.Move(tmp,path);}
  static readonly ConcurrentDictionary<string,bool> remotes=new ConcurrentDictionary<string,bool>();
  /// <summary>
  /// The result is cached per path root, so each root is queried once per process.
@@ -153,9 +153,9 @@ public static class Disk{
    // Exactly one of Temp, From and To must hold the item's Key, and no two entries may claim the
    // same path.
    var hits=new[]{c.Temp,c.From,c.To}.Where(p=>p!=null&&(c.Folder?Directory.Exists(p):File.Exists(p))&&Id(p,c.Folder)==c.Key).Distinct(Engine.CI).ToArray();if(hits.Length!=1||!seen.Add(hits[0]))throw new IOException("无法唯一验证文件，未继续恢复\n"+c.From);loc[c]=hits[0];}
-  // A case-only rename makes From and To equal here, so it always goes through its temp. Items not
-  // sitting in a ".rs-" temp get a fresh name, and the record is then re-saved.
-  var pending=rec.Moves.Where(c=>c.Temp!=null&&(loc[c]!=c.From||Engine.CI.Equals(c.From,c.To))).ToList();bool guarded=false;foreach(var c in pending)if(loc[c]!=c.Temp&&Path.GetFileName(c.Temp).StartsWith(".rs-")){c.Temp=Temporary(c,reserved);guarded=true;}
+  // A case-only rename makes From and To equal here, so it always goes through its temp. An item whose
+  // recorded ".rs-" temp it is not sitting in gets a fresh temp name, and the record is then re-saved.
+  var pending=rec.Moves.Where(c=>c.Temp!=null&&(loc[c]!=c.From||Engine.CI.Equals(c.From,c.To))).ToList();bool tempsChanged=false;foreach(var c in pending)if(loc[c]!=c.Temp&&Path.GetFileName(c.Temp).StartsWith(".rs-")){c.Temp=Temporary(c,reserved);tempsChanged=true;}
   var moves=new List<Tuple<string,string,Change>>();var occupied=new HashSet<string>(seen,Engine.CI);
   // Occupancy is simulated, so every conflict surfaces before the first real move.
   void plan(string a,string b,Change c){if(Engine.CI.Equals(a,b)||!occupied.Remove(a)||!occupied.Add(b)||(!seen.Contains(b)&&Exists(b)))throw new IOException("恢复路径已被占用。本次恢复尚未移动文件，请先核对占用项。\n"+b);moves.Add(new Tuple<string,string,Change>(a,b,c));}
@@ -164,7 +164,7 @@ public static class Disk{
   foreach(var c in pending)plan(c.Temp,c.From,c);foreach(var c in ordered.AsEnumerable().Reverse())if(c.Temp==null&&loc[c]!=c.From)plan(loc[c],c.From,c);
   // Pending is rewritten before moving if temp names changed, and deleted only after every item
   // verifies at its original path.
-  if(guarded)Save(Pending,rec);foreach(var m in moves)Move(m.Item1,m.Item2,m.Item3);foreach(var c in rec.Moves)Verify(c.From,c);File.Delete(Pending);
+  if(tempsChanged)Save(Pending,rec);foreach(var m in moves)Move(m.Item1,m.Item2,m.Item3);foreach(var c in rec.Moves)Verify(c.From,c);File.Delete(Pending);
  }}
  [DllImport("kernel32.dll",SetLastError=true,CharSet=CharSet.Unicode)] static extern SafeFileHandle CreateFileW(string name,uint access,uint share,IntPtr sec,uint how,uint flags,IntPtr t);
  [DllImport("kernel32.dll",SetLastError=true)] static extern bool GetFileInformationByHandle(SafeFileHandle h,out Info i);

@@ -52,7 +52,7 @@ namespace RenameStudio
         /// </summary>
         public static readonly TimeSpan Timeout = TimeSpan.FromMilliseconds(90);
         public static readonly JavaScriptSerializer Json = new JavaScriptSerializer { MaxJsonLength = 64 * 1024 * 1024, RecursionLimit = 32 };
-        private static readonly char[] invalidChars = System.IO.Path.GetInvalidFileNameChars();
+        private static readonly char[] invalidChars = Path.GetInvalidFileNameChars();
         /// <summary>
         /// Throws on invalid UTF-16 instead of substituting, which Invalid relies on.
         /// </summary>

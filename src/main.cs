@@ -124,7 +124,7 @@ namespace RenameStudio
             }
             else
             {
-                item.Folder = ((known != null ? known.Value : File.GetAttributes(path)) & FileAttributes.Directory) != 0;
+                item.Folder = ((known ?? File.GetAttributes(path)) & FileAttributes.Directory) != 0;
                 FileSystemInfo info = item.Folder ? (FileSystemInfo)new DirectoryInfo(path) : new FileInfo(path);
                 if ((info.Attributes & FileAttributes.ReparsePoint) != 0) throw new IOException("已跳过链接或重解析点");
                 item.Created = info.CreationTime;
