@@ -179,7 +179,7 @@ namespace RenameStudio {
         static void Sheet(Window w,UIElement body,string heading=null,bool resizable=true) {
             w.Style=(Style)App.FindResource(typeof(Window));w.Background=BrushOf("panel");w.ShowInTaskbar=false;w.ResizeMode=resizable?ResizeMode.CanResize:ResizeMode.NoResize;
             if(WindowChrome.GetWindowChrome(w)==null) {
-                WindowChrome.SetWindowChrome(w,new WindowChrome{CaptionHeight=resizable?46:52,UseAeroCaptionButtons=false,GlassFrameThickness=M(0,0,0,0),CornerRadius=new CornerRadius(0),ResizeBorderThickness=resizable?new Thickness(6):M(0,0,0,0)});
+                WindowChrome.SetWindowChrome(w,new WindowChrome{CaptionHeight=resizable?46:52,UseAeroCaptionButtons=false,GlassFrameThickness=M(0,0,0,0),CornerRadius=new CornerRadius(0),ResizeBorderThickness=resizable?new Thickness(ResizeEdge):M(0,0,0,0)});
                 // Escape closes the window unless it is a HelpWindow, or the key comes from a
                 // ComboBox whose drop-down is open, so Escape can close the list first.
                 w.StateChanged+=FrameState;w.KeyDown+=(s,e)=>{if(e.Key==Key.Escape&&!e.Handled&&!(w is HelpWindow)){var c=e.OriginalSource as ComboBox;if(c==null||!c.IsDropDownOpen){e.Handled=true;w.Close();}}};
@@ -303,16 +303,16 @@ namespace RenameStudio {
         }
         Rule NewRule(int n){return new Rule{Kind=Engine.Kinds[n],Pos=2};}
         void SetRules(List<Rule> value, bool fromAI=false, string template=null) {
-            // Every rule must be complete and in range. The count goes from 1 to BarHeight, the
+            // Every rule must be complete and in range. The count goes from 1 to 60, the
             // same cap AddRule uses. The upper bound for Mode depends on Kind: 2 for insert, 6 for
             // clean, 8 otherwise.
-            if(value==null || value.Count<=0 || value.Count>BarHeight || value.Any(x=>x==null || !new[]{"replace","insert","number","clean"}.Contains(x.Kind) || x.A==null || x.B==null || x.C==null || x.D==null || x.Type<0 || x.Type>4 || x.Pos<0 || x.Pos>2 || x.Meta<0 || x.Meta>=Engine.Fields.Length || x.Source<0 || x.Source>2 || x.Mode<0 || x.Mode>(x.Kind=="insert"?2:x.Kind=="clean"?6:8)))throw new Exception("模板格式无效");
+            if(value==null || value.Count<=0 || value.Count>60 || value.Any(x=>x==null || !new[]{"replace","insert","number","clean"}.Contains(x.Kind) || x.A==null || x.B==null || x.C==null || x.D==null || x.Type<0 || x.Type>4 || x.Pos<0 || x.Pos>2 || x.Meta<0 || x.Meta>=Engine.Fields.Length || x.Source<0 || x.Source>2 || x.Mode<0 || x.Mode>(x.Kind=="insert"?2:x.Kind=="clean"?6:8)))throw new Exception("模板格式无效");
             // Stores copies of the rules and drops all drafts. The mode follows the kind of the
             // first rule.
             drafts.Clear();rules=value.Select(x=>x.Copy()).ToList();current=0;mode=draftMode=Array.IndexOf(Engine.Kinds,rules[0].Kind);
             PrepareTemplate(fromAI,template);Editor();Refresh();
         }
-        void AddRule(int n) { if(rules.Count>=BarHeight){Info("一组最多 60 条规则");return;} rules.Add(NewRule(n));current=rules.Count-1;Editor();Refresh(); }
+        void AddRule(int n) { if(rules.Count>=60){Info("一组最多 60 条规则");return;} rules.Add(NewRule(n));current=rules.Count-1;Editor();Refresh(); }
         void Reset() {
             // Each mode resets only its own state. Manual names and manual-input flags belong to
             // mode 4, and the prompt belongs to mode 1.

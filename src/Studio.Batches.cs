@@ -285,9 +285,9 @@ namespace RenameStudio {
       }
       string[] logs = Logs();
       if (logs.Length == 0) q.Children.Add(Note("尚无已完成的批次。"));
-      // Shows at most PublicPromptLimit records, newest first. An unreadable record shows its
+      // Shows at most 100 records, newest first. An unreadable record shows its
       // error and the rest still load.
-      foreach (var path in logs.Take(PublicPromptLimit)) {
+      foreach (var path in logs.Take(100)) {
         Record record;
         try { record = Disk.GetRecord(path); } catch (IOException ex) { q.Children.Add(Note(ex.Message)); q.Children.Add(Line()); continue; }
         bool? wasUndo = WasUndo(record);

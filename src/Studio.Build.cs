@@ -115,16 +115,15 @@ namespace RenameStudio {
         void Build() {
             Theme();
             foreach (var w in OwnedWindows.OfType<HelpWindow>()) w.Draw();
-            var releaseLabel = T("1.0.0 正式版", 12, "sub"); releaseLabel.Name = "ReleaseLabel";
-            releaseLabel.ToolTip = "序名 · 批量重命名   1.0.0 正式版";
+            var releaseLabel = T(Release.Label, 12, "sub"); releaseLabel.Name = "ReleaseLabel";
+            releaseLabel.ToolTip = "序名 · 批量重命名   " + Release.Label;
             var brand = Row(Brand("mark", 32), Margin(Brand("wordmark", 49), 9, 0, 0, 0), Margin(releaseLabel, 12, 2, 0, 0), Margin(Divider(), 19, 0, 19, 0),
                 T("让杂乱的文件名变得井然有序", 13, "sub"));
             var scope = new TopBarScope { owner = this };
             var guide = scope.guide = Tool("help", "使用帮助", scope.Help, "打开使用帮助  ·  按 F1 查看当前功能");
             guide.Name = "OpenHelp";
-            // pin is declared before it is assigned. Its icon state is synced to cfg.Pin as soon
-            // as the button exists.
-            Button pin = null; pin = scope.pin = ToolIcon("pin", "窗口置顶", scope.TogglePin, null); scope.ShowPin();
+            // The pin's icon state is synced to cfg.Pin as soon as the button exists.
+            var pin = scope.pin = ToolIcon("pin", "窗口置顶", scope.TogglePin, null); scope.ShowPin();
             var history = scope.history = Tool("history", "历史记录", History, "操作历史");
             var tools = Row(
                 Tool("templates", "模板", Templates), history,
@@ -188,7 +187,7 @@ namespace RenameStudio {
                 tab.Content = Row(Glyph(modeIcons[i], 20, picked ? "accent" : "mid"), Margin(T(Engine.Names[i], 14, picked ? "accent" : "mid", picked), 8, 0, 0, 0));
                 tab.Padding = M(13, 0, 13, 0); tab.MinHeight = 32; tab.Height = 32; tab.Name = "Mode" + i;
                 if (picked) tab.Background = BrushOf("soft");
-                tabs.Children.Add(Margin(picked ? Corners(tab) : (FrameworkElement)tab, 0, 0, 14, 0));
+                tabs.Children.Add(Margin(picked ? Corners(tab) : tab, 0, 0, 14, 0));
             }
         }
         /// <summary>
@@ -212,7 +211,7 @@ namespace RenameStudio {
             }
             Refresh();
             combo.SelectionChanged += (s, e) => Refresh();
-            // The combo shows the soft background only while it has keyboard focus.
+            // The picker shows the soft background only while its combo has keyboard focus.
             var scope = new PickerScope { mark = mark, glyph = glyph, combo = combo, view = view };
             combo.GotKeyboardFocus += scope.FocusIn;
             combo.LostKeyboardFocus += scope.FocusOut;
@@ -233,20 +232,19 @@ namespace RenameStudio {
             order.ToolTip = "勾选项按完整列表的当前顺序编号，筛选仅影响显示";
             AutomationProperties.SetName(order, "文件排序");
             counter = T("0", 14, "sub");
-            var more = (Button)null;
             addFiles = Btn("添加文件", OpenFiles, "fileplus", "soft", "Ctrl + O", "press");
             addFiles.Height = 34; addFiles.Padding = M(10, 4, 10, 4);
-            more = scope.more = ToolIcon("more", "更多操作", scope.More, "open");
-            var ready = Row(T("文件列表", 17, "ink", true), Margin(counter, 10, 0, 0, 0),
+            var more = scope.more = ToolIcon("more", "更多操作", scope.More, "open");
+            var listHeading = Row(T("文件列表", 17, "ink", true), Margin(counter, 10, 0, 0, 0),
                 Margin(addFiles, 23, 0, 0, 0), Margin(ToolIcon("folder", "添加文件夹或读取其中的文件", OpenFolder), 12, 0, 0, 0), Margin(ToolIcon("trash", "清空列表，不删除磁盘文件", ClearList), 4, 0, 0, 0), Margin(more, 4, 0, 0, 0));
             // Starts checked; each toggle passes the new state to CheckAll.
             checkAll = Tick("", true, scope.CheckAll, false); checkAll.ToolTip = "勾选或取消所有可见项";
             var before = scope.before = T("", 12, "sub"); var direction = scope.direction = Glyph("next", 13, "muted"); var after = scope.after = T("新文件名", 12, "sub");
-            TextBlock from = Margin(T("状态", 12, "sub"), 27, 0, 0, 0);
-            from.HorizontalAlignment = HorizontalAlignment.Left;
+            TextBlock statusHeader = Margin(T("状态", 12, "sub"), 27, 0, 0, 0);
+            statusHeader.HorizontalAlignment = HorizontalAlignment.Left;
             // The header uses the same Columns layout as the rows. Its right margin adds the
             // scrollbar width plus 1 because the list's vertical scrollbar is always visible.
-            var names = GridOf(Columns, Margin(checkAll, 28, 0, 0, 0), T("序号", 12, "sub"), before, direction, after, from);
+            var names = GridOf(Columns, Margin(checkAll, 28, 0, 0, 0), T("序号", 12, "sub"), before, direction, after, statusHeader);
             names.Margin = M(1, 0, SystemParameters.VerticalScrollBarWidth + 1, 0); names.Height = 29;
             // An out-of-range stored layout is reset to 0 before it is used as a combo index.
             if (cfg.NameLayout < 0 || cfg.NameLayout > 2) cfg.NameLayout = 0;
@@ -272,11 +270,11 @@ namespace RenameStudio {
             order.SelectionChanged += scope.OrderChanged;
             scope.FitSorting();
             // Index 2 shows the sync icon, 1 the columns icon and anything else the compare icon.
-            var skewing = Picker(layoutChoice, i => i == 2 ? "sync" : i == 1 ? "columns" : "compare", 112);
+            var layoutPicker = Picker(layoutChoice, i => i == 2 ? "sync" : i == 1 ? "columns" : "compare", 112);
             listTools = Row(sorting, ToolIcon("higher", "上移", scope.Up, "reorder"), ToolIcon("lower", "下移", scope.Down, "reorder"),
-                Margin(Divider(), 10, 0, 13, 0), skewing,
+                Margin(Divider(), 10, 0, 13, 0), layoutPicker,
                 Margin(filterControl, 12, 0, 0, 0));
-            var tasks = GridOf("Auto * Auto", ready, null, listTools); tasks.Height = 58;
+            var tasks = GridOf("Auto * Auto", listHeading, null, listTools); tasks.Height = 58;
             counter.MaxWidth = 74;
             scopeLabel = T("", 12, "sub");
             keepVisible = Btn("仅保留可见勾选", KeepVisible, null, "link", "取消筛选范围外的勾选并重新预览，编号可能改变。", "press");
@@ -302,8 +300,7 @@ namespace RenameStudio {
             VirtualizingPanel.SetScrollUnit(list, ScrollUnit.Pixel);
             // The name scroller is docked below the list area (see the Docked call at the end).
             scrollDock = BuildNameScroll();
-            var itemView = new FrameworkElementFactory(typeof(RowView));
-            list.ItemTemplate = new DataTemplate { VisualTree = itemView };
+            list.ItemTemplate = new DataTemplate { VisualTree = new FrameworkElementFactory(typeof(RowView)) };
             list.MouseDoubleClick += scope.DoubleClick;
             // Walks from the hit element up to its ListBoxItem and returns that row's Item. It
             // returns null when the source is not inside a row.
@@ -365,13 +362,13 @@ namespace RenameStudio {
                     spans.Add(run); at = end;
                 }
             }
-            var letters = Elements(oldName); var replacement = Elements(newName);
-            int left = 0, oldEnd = letters.Length, newEnd = replacement.Length;
-            while (left < oldEnd && left < newEnd && letters[left] == replacement[left]) left++;
+            var oldParts = Elements(oldName); var newParts = Elements(newName);
+            int left = 0, oldEnd = oldParts.Length, newEnd = newParts.Length;
+            while (left < oldEnd && left < newEnd && oldParts[left] == newParts[left]) left++;
             // The suffix loop stops at left, so prefix and suffix never overlap when one name
             // contains the other.
-            while (oldEnd > left && newEnd > left && letters[oldEnd - 1] == replacement[newEnd - 1]) { oldEnd--; newEnd--; }
-            var deleted = new bool[letters.Length]; var inserted = new bool[replacement.Length];
+            while (oldEnd > left && newEnd > left && oldParts[oldEnd - 1] == newParts[newEnd - 1]) { oldEnd--; newEnd--; }
+            var deleted = new bool[oldParts.Length]; var inserted = new bool[newParts.Length];
             int oldAt = left, newAt = left;
             if (oldAt < oldEnd && newAt < newEnd) {
                 // lcs[i, j] holds the LCS length of the middle suffixes starting at i and j. It is
@@ -381,18 +378,18 @@ namespace RenameStudio {
                 var lcs = new ushort[oldEnd - left + 1, newEnd - left + 1];
                 for (int i = oldEnd - 1; i >= left; i--)
                     for (int j = newEnd - 1; j >= left; j--)
-                        lcs[i - left, j - left] = letters[i] == replacement[j] ? (ushort)(1 + lcs[i - left + 1, j - left + 1])
+                        lcs[i - left, j - left] = oldParts[i] == newParts[j] ? (ushort)(1 + lcs[i - left + 1, j - left + 1])
                             : Math.Max(lcs[i - left + 1, j - left], lcs[i - left, j - left + 1]);
                 // Equal elements advance both sides. Otherwise the walk takes the side whose skip
                 // keeps the longer remaining LCS, and ties go to deleting from the old name.
                 while (oldAt < oldEnd && newAt < newEnd)
-                    if (letters[oldAt] == replacement[newAt]) { oldAt++; newAt++; }
+                    if (oldParts[oldAt] == newParts[newAt]) { oldAt++; newAt++; }
                     else if (lcs[oldAt - left + 1, newAt - left] >= lcs[oldAt - left, newAt - left + 1]) deleted[oldAt++] = true; else inserted[newAt++] = true;
             }
             while (oldAt < oldEnd) deleted[oldAt++] = true; while (newAt < newEnd) inserted[newAt++] = true;
             // Whatever is left of either middle after the walk has no match; both collections are
             // then redrawn from the flags.
-            Render(before, letters, deleted, false); Render(after, replacement, inserted, true);
+            Render(before, oldParts, deleted, false); Render(after, newParts, inserted, true);
         }
         /// <summary>
         /// Prefixes a value with a 32-wide badge. The new name gets a bold accent label and a

@@ -384,7 +384,7 @@ namespace RenameStudio {
 		/// </summary>
 		void InstallMainFrame() {
 			WindowChrome.SetWindowChrome(this, new WindowChrome {
-				CaptionHeight = 54, ResizeBorderThickness = new Thickness(6), GlassFrameThickness = M(0, 0, 0, 0), CornerRadius = new CornerRadius(0), UseAeroCaptionButtons = false
+				CaptionHeight = 54, ResizeBorderThickness = new Thickness(ResizeEdge), GlassFrameThickness = M(0, 0, 0, 0), CornerRadius = new CornerRadius(0), UseAeroCaptionButtons = false
 			});
 			StateChanged += FrameState;
 			SourceInitialized += (src, hit) => {

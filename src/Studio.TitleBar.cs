@@ -74,7 +74,7 @@ namespace RenameStudio
             close.MouseLeave += delegate { close.Background = Brushes.Transparent; close.Content = Glyph("remove", 16, "mid"); };
             var windowButtons = Row(min, maximizeButton, close);
             var bar = Margin(GridOf("* Auto Auto Auto", brand, tools, Margin(Divider(16), 12, 0, 12, 0), windowButtons), 26, 0, 11, 0);
-            bar.Height = 60; bar.Name = "MainCaption";
+            bar.Height = BarHeight; bar.Name = "MainCaption";
             return bar;
         }
         void ToggleMaximized()
@@ -100,16 +100,16 @@ namespace RenameStudio
                 if (new Rect(button.RenderSize).Contains(point))
                 {
                     handled = true;
-                    // Claims the point with code 9. The non-client move and press messages below
+                    // Claims the point with code MaxButton. The non-client move and press messages below
                     // compare wParam against the same code.
-                    return new IntPtr(9);
+                    return new IntPtr(MaxButton);
                 }
             }
             else if (message == NcMove)
-                ZoomFeedback(wParam == new IntPtr(9));
+                ZoomFeedback(wParam == new IntPtr(MaxButton));
             else if (message == NcLeave || message == ClientMove)
                 ZoomFeedback(false);
-            else if (message == NcDown && wParam == new IntPtr(9))
+            else if (message == NcDown && wParam == new IntPtr(MaxButton))
             {
                 if (!IsActive) Activate();
                 // Capturing the mouse makes the client-side PreviewMouseLeftButtonUp handler
