@@ -148,11 +148,11 @@ namespace RenameStudio {
                 }
                 else {
                     var answers=new List<string>();
-                    for(var offset=0;offset<count;offset++) {
-                        token.ThrowIfCancellationRequested();TaskStatus("正在处理第 "+(offset+1)+" / "+count+" 批…");
+                    for(var batch=0;batch<count;batch++) {
+                        token.ThrowIfCancellationRequested();TaskStatus("正在处理第 "+(batch+1)+" / "+count+" 批…");
                         // The ids are 1-based and run across batches. For example, with 61 targets
                         // the third batch has first=61 and takes min(30, 61-61+1) = 1 item.
-                        var first=1+offset*30;
+                        var first=1+batch*30;
                         var names=targets.GetRange(first-1,Math.Min(30,targets.Count-first+1)).Select((f,j)=>new{id=first+j,name=f.Stem}).ToArray();
                         string reply;
                         try {
@@ -162,7 +162,7 @@ namespace RenameStudio {
                             answers.AddRange(MatchAnswers(reply,first,names.Length));
                         }
                         catch(OperationCanceledException) when(token.IsCancellationRequested){throw;}
-                        catch(Exception error) {throw new Exception("第 "+(offset+1)+" / "+count+" 批未通过，未应用本次结果。\n"+error.Message);}
+                        catch(Exception error) {throw new Exception("第 "+(batch+1)+" / "+count+" 批未通过，未应用本次结果。\n"+error.Message);}
                     }
                     // Names are applied only after every batch has passed. Mode 4 then shows the
                     // manual-name editor that holds the results.
@@ -186,15 +186,14 @@ namespace RenameStudio {
             }
             var buttons=Row();
             if(w is HelpWindow) buttons.Children.Add(CompactIcon("minimize","最小化",()=>w.WindowState=WindowState.Minimized,"press"));
-            StackPanel right=buttons;
-            if(resizable) {var zoom=CompactIcon("maximize","最大化",()=>w.WindowState=w.WindowState==WindowState.Maximized?WindowState.Normal:WindowState.Maximized,"press");zoom.Name="WindowZoom";right.Children.Add(zoom);}
+            if(resizable) {var zoom=CompactIcon("maximize","最大化",()=>w.WindowState=w.WindowState==WindowState.Maximized?WindowState.Normal:WindowState.Maximized,"press");zoom.Name="WindowZoom";buttons.Children.Add(zoom);}
             var close=CompactIcon("remove","关闭",w.Close,"close");close.Name="WindowClose";buttons.Children.Add(close);
             // Without this, clicks on the buttons would land on the chrome caption area instead.
             WindowChrome.SetIsHitTestVisibleInChrome(buttons,true);
             var header=GridOf("24 * Auto",Brand("mark",22),Margin(T(heading??w.Title,16,"ink",true),10,0,10,0),buttons);header.Height=52;header.Margin=M(20,0,12,0);
             // The Tag keeps the maximize button, or null when there is none, so FrameState can
             // find it later.
-            var frame=Box(Docked(Stack(header,Line()),null,body),"panel",0,0,"line");frame.Tag=right.Children.OfType<Button>().FirstOrDefault(x=>x.Name=="WindowZoom");
+            var frame=Box(Docked(Stack(header,Line()),null,body),"panel",0,0,"line");frame.Tag=buttons.Children.OfType<Button>().FirstOrDefault(x=>x.Name=="WindowZoom");
             w.Content=frame;FrameState(w,EventArgs.Empty);
         }
         /// <summary>
@@ -358,7 +357,7 @@ namespace RenameStudio {
                 row.Children.Add(chip);
                 // Once loaded, the selected chip is centered: the offset is the chip's x minus
                 // half of the leftover viewport width, never below 0.
-                if(selected) scroller.Loaded+=(s,e)=>scroller.ScrollToHorizontalOffset(Math.Max(0,chip.TransformToAncestor(scroller).Transform(new System.Windows.Point()).X-(scroller.ActualWidth-chip.ActualWidth)/2));
+                if(selected) scroller.Loaded+=(s,e)=>scroller.ScrollToHorizontalOffset(Math.Max(0,chip.TransformToAncestor(scroller).Transform(new Point()).X-(scroller.ActualWidth-chip.ActualWidth)/2));
             }
             // The wheel scrolls the strip sideways by 46 units per step direction, clamped between
             // 0 and ScrollableWidth.

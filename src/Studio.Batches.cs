@@ -250,10 +250,10 @@ namespace RenameStudio {
         tooltip = latest == null ? "暂无可撤销的重命名" : !lastWasUndo.HasValue ? "核对最近一次改名前后的名称" : lastWasUndo.Value ? "重新应用刚撤销的那一批文件名" : "撤销最近一次成功的重命名，不影响规则编辑";
       } catch (IOException) { lastLog = null; tooltip = "最近一条记录无法读取，请查看操作历史"; }
       string label = !lastWasUndo.HasValue ? "核对上次重命名" : lastWasUndo.Value ? "重新应用上次命名" : "撤销上次重命名";
-      var icon = Glyph("undo", 16, "ink");
+      var glyph = Glyph("undo", 16, "ink");
       // Mirroring the glyph around its centre makes the undo icon read as redo.
-      if (lastWasUndo == true) { icon.RenderTransformOrigin = new Point(0.5, 0.5); icon.RenderTransform = new ScaleTransform(-1, 1); }
-      undo.Content = Row(icon, Margin(T(label, 13, "ink", false), 7, 0, 0, 0));
+      if (lastWasUndo == true) { glyph.RenderTransformOrigin = new Point(0.5, 0.5); glyph.RenderTransform = new ScaleTransform(-1, 1); }
+      undo.Content = Row(glyph, Margin(T(label, 13, "ink", false), 7, 0, 0, 0));
       undo.ToolTip = tooltip + (lastLog == null ? "" : "  ·  Ctrl + Z");
       AutomationProperties.SetName(undo, label);
       undo.IsEnabled = !busy && lastLog != null;
@@ -276,20 +276,20 @@ namespace RenameStudio {
 
     void History() {
       var w = Dialog("操作历史", 720, 590, "history"); w.MinWidth = 526;
-      var q = Stack();
+      var entries = Stack();
       var recovery = new RecoveryScope { w = w, owner = this };
       // The pending file marks an unfinished batch, and recovery is offered ahead of the list.
       if (File.Exists(Disk.Pending)) {
-        q.Children.Add(Note("检测到未完成的批次。请先连接原磁盘或 NAS，保留临时文件。\n" + Disk.Pending));
-        q.Children.Add(Btn("尝试恢复原名", recovery.Recover, null, "soft", null, "press"));
+        entries.Children.Add(Note("检测到未完成的批次。请先连接原磁盘或 NAS，保留临时文件。\n" + Disk.Pending));
+        entries.Children.Add(Btn("尝试恢复原名", recovery.Recover, null, "soft", null, "press"));
       }
       string[] logs = Logs();
-      if (logs.Length == 0) q.Children.Add(Note("尚无已完成的批次。"));
+      if (logs.Length == 0) entries.Children.Add(Note("尚无已完成的批次。"));
       // Shows at most 100 records, newest first. An unreadable record shows its
       // error and the rest still load.
       foreach (var path in logs.Take(100)) {
         Record record;
-        try { record = Disk.GetRecord(path); } catch (IOException ex) { q.Children.Add(Note(ex.Message)); q.Children.Add(Line()); continue; }
+        try { record = Disk.GetRecord(path); } catch (IOException ex) { entries.Children.Add(Note(ex.Message)); entries.Children.Add(Line()); continue; }
         bool? wasUndo = WasUndo(record);
         var details = new Border { Visibility = Visibility.Collapsed, MaxHeight = 282, Background = BrushOf("faint"), Margin = M(0, 0, 0, 9) };
         var scope = new RecordScope { entry = record, wasUndo = wasUndo, details = details, undoFile = new UndoFileScope { path = path, recovery = recovery } };
@@ -297,11 +297,11 @@ namespace RenameStudio {
         more.HorizontalContentAlignment = HorizontalAlignment.Stretch;
         scope.ShowHeader(false);
         var verify = Btn("核对文件", scope.Inspect, null, "link", null, "press");
-        q.Children.Add(Margin(GridOf("* Auto Auto", more, verify, Btn(wasUndo == true ? "重新应用" : wasUndo == false ? "撤销该批" : "反向改名", scope.undoFile.Undo, null, "link", null, "press")), 0, 4, 0, 5));
-        q.Children.Add(details);
-        q.Children.Add(Line());
+        entries.Children.Add(Margin(GridOf("* Auto Auto", more, verify, Btn(wasUndo == true ? "重新应用" : wasUndo == false ? "撤销该批" : "反向改名", scope.undoFile.Undo, null, "link", null, "press")), 0, 4, 0, 5));
+        entries.Children.Add(details);
+        entries.Children.Add(Line());
       }
-      DialogBody(w, q, Btn("关闭", w.Close, null, "border", null, "close"));
+      DialogBody(w, entries, Btn("关闭", w.Close, null, "border", null, "close"));
       w.ShowDialog();
     }
 

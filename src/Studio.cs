@@ -102,11 +102,11 @@ namespace RenameStudio
             return filter == "" || f.Name.IndexOf(filter, StringComparison.OrdinalIgnoreCase) >= 0 || f.Next.IndexOf(filter, StringComparison.OrdinalIgnoreCase) >= 0;
         }
 
+        IEnumerable<Item> Shown() { return filter == "" ? data : data.Where(Matches); }
         /// <summary>
         /// Only the checked items among those visible under the filter are targets, so copy and
         /// paste operations never touch hidden items.
         /// </summary>
-        IEnumerable<Item> Shown() { return filter == "" ? (IEnumerable<Item>)data : data.Where(Matches); }
         List<Item> Targets() { return Shown().Where(f => f.Use).ToList(); }
         /// <summary>
         /// Counts checked items hidden by the filter; any nonzero value disables Run in SummaryBar
@@ -193,12 +193,12 @@ namespace RenameStudio
             try {
                 long[] numbers = data.Where(f => f.Use && f.Link == "").Select(f => Engine.Index(r, f, 0)).ToArray();
                 if (numbers.Length < 2) return "";
-                int same = numbers.Distinct().Count();
+                int distinct = numbers.Distinct().Count();
                 // Gap is the span minus the distinct count. For numbers 1, 2, 4, 4: the span is 4
                 // and 3 are distinct, so one number is missing; duplicates are flagged because 3
                 // is less than 4.
-                long gap = numbers.Max() - numbers.Min() + 1 - same;
-                return (gap > 0 ? " · 缺 " + gap + " 个号" : "") + (same < numbers.Length ? " · 存在重复编号" : "");
+                long gap = numbers.Max() - numbers.Min() + 1 - distinct;
+                return (gap > 0 ? " · 缺 " + gap + " 个号" : "") + (distinct < numbers.Length ? " · 存在重复编号" : "");
             }
             catch { return ""; }
         }
