@@ -94,7 +94,7 @@ namespace RenameStudio
                 }
             }
             /// <summary>
-            /// Shared icon table keyed by the id passed to the Symbol constructor. The third
+            /// Shared icon table keyed by the id passed to the Symbol constructor. The second
             /// argument is the stroke width in grid units, so it scales together with the icon.
             /// </summary>
             private static readonly Dictionary<string, Shape> Shapes = new Dictionary<string, Shape> {

@@ -207,7 +207,6 @@ sealed partial class HelpWindow : Window
                 group = t.Group;
                 menu.Children.Add(Margin(T(group, 11, "sub", true), 21, 10, 3, 4));
             }
-            // Copied to a local so each button's click handler keeps its own id.
             string id = t.Id;
             Button b = Btn("", delegate
             {
@@ -219,13 +218,13 @@ sealed partial class HelpWindow : Window
             }, null, "", null, "press");
             b.MinHeight = 28; b.Padding = M(5, 3, 5, 3);
             AutomationProperties.SetName(b, t.Title);
-            b.Tag = id; Handbook.Topic mine = t;
+            b.Tag = id;
             b.PreviewKeyDown += delegate(object s, KeyEventArgs e)
             {
                 if ((e.Key != Key.Up && e.Key != Key.Down) || Keyboard.Modifiers != ModifierKeys.None) return;
                 // Arrow keys move by position in Matches: Up on the first entry returns to the
                 // search box, and Down on the last is consumed but moves nowhere.
-                int next = Array.IndexOf(Matches, mine) + (e.Key == Key.Up ? -1 : 1);
+                int next = Array.IndexOf(Matches, t) + (e.Key == Key.Up ? -1 : 1);
                 e.Handled = true;
                 if (next < 0) Query.Focus();
                 else if (next < Matches.Length) nav[Matches[next].Id].Focus();
@@ -422,10 +421,10 @@ sealed partial class HelpWindow : Window
     }
 }
 #endregion
-// 模型配置保存数据和右侧编辑界面。
+// The edited state of the settings dialog, compared with the saved settings.
 sealed partial class ModelSettings
 {
-    // 界面元素供设置窗口读取。
+    // Controls of the settings form.
     public readonly CheckBox ClearCompleted, SoundOn;
     public readonly Slider Level;
     public readonly Button Listen, Create, Remove, Back, Test, Save;
@@ -445,7 +444,7 @@ sealed partial class ModelSettings
     readonly bool onlyModels, wasRegistered;
     readonly List<Provider> profiles;
     readonly ComboBox theme;
-    readonly CheckBox right;
+    readonly CheckBox shellMenu;
     readonly FrameworkElement existing, form, tag;
     readonly Button cancel;
     /// <summary>
@@ -504,7 +503,7 @@ sealed partial class ModelSettings
             return !(!Modified && !removed
                 && (profiles.Count == 0 || (index < 0 ? previous : index) == studio.cfg.Active)
                 && (onlyModels || !SoundDirty &&
-                 right.IsChecked == wasRegistered && theme.SelectedIndex == studio.cfg.Theme &&
+                 shellMenu.IsChecked == wasRegistered && theme.SelectedIndex == studio.cfg.Theme &&
                  ClearCompleted.IsChecked == studio.cfg.ClearCompleted));
         }
     }

@@ -1,8 +1,8 @@
 /*
  * Builds the rows and controls of the rename window. Each item becomes a grid row whose status
  * label, tone and tooltips come from its error, hidden, use, link, manual and changed fields, and
- * cfg.NameLayout picks between a stacked layout and side-by-side columns. A collapsed scroll-bar
- * panel, stored in nameScroll, takes mouse-wheel input on the list: Shift+wheel moves the bar in
+ * cfg.NameLayout picks between a stacked layout and side-by-side columns. A collapsed panel holding
+ * the name scroll bar, nameScroll, takes mouse-wheel input on the list: Shift+wheel moves the bar in
  * layout 2, and other wheel input over an original name is re-raised on that name's parent. Static
  * geometries and icon-button helpers serve the window chrome, and Handbook holds the help topics,
  * grouped in list order with each one's search index, and filters and ranks them by a
@@ -92,10 +92,10 @@ namespace RenameStudio
 	            statusContent.HorizontalAlignment = System.Windows.HorizontalAlignment.Left;
 	            statusContent.Margin = M(15, 0, 0, 0);
 
-	            int order;
+	            int parsed;
 	            // A numeric Info is zero-padded to two digits, so 7 shows as "07" and 123 stays
 	            // "123"; text that does not parse is shown unchanged.
-	            var number = T(int.TryParse(f.Info, out order) ? order.ToString("00") : f.Info, 13, "sub");
+	            var number = T(int.TryParse(f.Info, out parsed) ? parsed.ToString("00") : f.Info, 13, "sub");
 	            var icon = Glyph(f.Folder ? "folder" : "file", 16, "muted");
 	            icon.ToolTip = original;
 	            icon.HorizontalAlignment = System.Windows.HorizontalAlignment.Left;
@@ -171,17 +171,17 @@ namespace RenameStudio
 	                }
 	                else
 	                {
-	                    // Normal rows scroll the full inner virtual row rather than this nested horizontal viewer.
+	                    // A wheel over an original name would be taken by its own scroll viewer, so the list would not scroll.
 	                    var target = OriginalAt(e.OriginalSource);
 	                    // Only wheel input whose source maps to an original-name element is
 	                    // redirected; anything else keeps its default routing.
-	                    var rowView = target == null ? null : System.Windows.Media.VisualTreeHelper.GetParent(target) as UIElement;
-	                    if (rowView != null)
+	                    var parent = target == null ? null : System.Windows.Media.VisualTreeHelper.GetParent(target) as UIElement;
+	                    if (parent != null)
 	                    {
 	                        // Marking the original event handled stops the inner viewer from
 	                        // taking it before the new event is raised on the parent.
 	                        e.Handled = true;
-	                        rowView.RaiseEvent(new MouseWheelEventArgs(e.MouseDevice, e.Timestamp, e.Delta) { RoutedEvent = Mouse.MouseWheelEvent });
+	                        parent.RaiseEvent(new MouseWheelEventArgs(e.MouseDevice, e.Timestamp, e.Delta) { RoutedEvent = Mouse.MouseWheelEvent });
 	                    }
 	                }
 	            };
@@ -215,7 +215,7 @@ namespace RenameStudio
         static readonly System.Windows.Media.Geometry Ming = SolidPath("M54.1 1L58.8 1.7L57.2 4.6H71.5V8.1Q67.4 14.9 59.7 19H71.7V35H67.4V33.5H51V35H46.7V24.6L41.8 26.1L39.9 22.3Q48.2 20.8 54.2 17.4L48.7 13L52.1 10.7L57.9 15.2Q63 12 66.1 8.3H54.5Q50.1 13 43.5 16.3L40.8 13.1Q49.1 9.2 54.1 1ZM51 22.7H67.4V29.8H51Z");
 
         /// <summary>
-        /// Builds a compact square icon: no padding, a fixed 34 by 32 size, and left out of tab
+        /// Builds a compact icon: no padding, a fixed 34 by 32 size, and left out of tab
         /// order.
         /// </summary>
         internal static Button CompactIcon(string glyph, string tip, Action action, string cue = "press")

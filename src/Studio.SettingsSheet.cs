@@ -44,7 +44,7 @@ namespace RenameStudio
 			public readonly TextBox Model = Text("", "填入服务商提供的模型 ID", null);
 			public readonly TextBox Url = Text("", "https://服务域名/v1", null);
 			public readonly PasswordBox KeyBox = new PasswordBox { Height = 34, Padding = M(6d, 7d, 6d, 5d), Margin = M(3d, 0d, 3d, 0d), BorderThickness = new Thickness(0d), Background = BrushOf("panel"), Foreground = BrushOf("ink"), CaretBrush = BrushOf("accent") };
-			public readonly CheckBox Session = Tick("密钥仅本次使用，不写入磁盘", false, delegate(bool v) { }, false);
+			public readonly CheckBox Session = Tick("密钥仅本次使用，不写入磁盘", false, null);
 			private readonly TextBlock heading = T("", 15, "ink", true);
 			private readonly TextBlock notice = Note("");
 			private readonly TextBlock badge = T("", 12, "accent", true);
@@ -67,8 +67,8 @@ namespace RenameStudio
 				// The state when the sheet opened, so SaveChanges calls Register only when the box
 				// was toggled and can restore it on failure.
 				wasRegistered = Registered();
-				right = Tick("在资源管理器右键菜单中显示「添加到序名」", wasRegistered, delegate(bool v) { }, false);
-				ClearCompleted = Tick("改名并核对成功后，从列表移除已改名项", owner.cfg.ClearCompleted, delegate(bool v) { }, false);
+				shellMenu = Tick("在资源管理器右键菜单中显示「添加到序名」", wasRegistered, null);
+				ClearCompleted = Tick("改名并核对成功后，从列表移除已改名项", owner.cfg.ClearCompleted, null);
 				ClearCompleted.ToolTip = "仅整理列表，未改名项保留。仍可从历史记录撤销。";
 				SoundOn = new CheckBox { Content = "交互音效", IsChecked = owner.cfg.SoundEnabled, MinHeight = 24d, VerticalAlignment = VerticalAlignment.Center, ToolTip = "使用 UI SFX 的 Studio 音效。取消勾选即可静音。" };
 				Level = new Slider
@@ -109,7 +109,7 @@ namespace RenameStudio
 						Sounds.Play("volume-change");
 				};
 				Grid soundLines = GridOf("Auto * 42 Auto", Row(SoundOn, Margin(T("Studio", 12, "sub", false), 8d, 0d, 0d, 0d)), Margin(Level, 21d, 0d, 4d, 0d), percent, Margin(Listen, 10d, 0d, 0d, 0d));
-				StackPanel extras = Stack(GridOf("* 176", T("界面主题", 13, "ink", false), theme), Margin(soundLines, 0d, 10d, 0d, 0d), Margin(ClearCompleted, 0d, 8d, 0d, 0d), Margin(right, 0d, 8d, 0d, 0d), Note("Windows 11 可从「显示更多选项」进入。移动程序前请先关闭此项。"), Margin(Line(), 0d, 10d, 0d, 15d));
+				StackPanel extras = Stack(GridOf("* 176", T("界面主题", 13, "ink", false), theme), Margin(soundLines, 0d, 10d, 0d, 0d), Margin(ClearCompleted, 0d, 8d, 0d, 0d), Margin(shellMenu, 0d, 8d, 0d, 0d), Note("Windows 11 可从「显示更多选项」进入。移动程序前请先关闭此项。"), Margin(Line(), 0d, 10d, 0d, 15d));
 				Create = Btn("添加模型配置", delegate { SwitchTo(-1); }, "plus", "soft", null, "press");
 				Remove = Btn("移除配置", Delete, null, "danger", null, "press");
 				Back = Btn("返回已有配置", delegate { SwitchTo(previous); }, "back", "link", null, "back");
@@ -342,7 +342,7 @@ namespace RenameStudio
 				List<Provider> oldApis = live.Apis;
 				int oldActive = live.Active, oldTheme = live.Theme, oldVolume = live.SoundVolume;
 				bool oldSound = live.SoundEnabled, oldClear = live.ClearCompleted;
-				bool shellChanged = !onlyModels && right.IsChecked != wasRegistered;
+				bool shellChanged = !onlyModels && shellMenu.IsChecked != wasRegistered;
 				try
 				{
 					if (Modified)
@@ -352,7 +352,7 @@ namespace RenameStudio
 						else { nextIndex = next.Count; next.Add(changed); }
 					}
 					else if (index < 0 && profiles.Count > 0) throw new Exception("请填写新模型信息，或返回已有配置。");
-					if (shellChanged) Register(right.IsChecked == true);
+					if (shellChanged) Register(shellMenu.IsChecked == true);
 					live.Apis = next;
 					// An empty list leaves nextIndex at -1, which is stored as 0.
 					live.Active = Math.Max(0, nextIndex);
@@ -497,7 +497,7 @@ namespace RenameStudio
 				// Shared by both text boxes, the toggle and the panel, and active only while the
 				// panel is open. Focus returns to the pattern box unless Esc came from the
 				// replacement box.
-				EventHandler<System.Windows.Input.KeyEventArgs> esc = delegate (object s, System.Windows.Input.KeyEventArgs e)
+				System.Windows.Input.KeyEventHandler esc = delegate (object s, System.Windows.Input.KeyEventArgs e)
 				{
 					if (e.Key == Key.Escape && Panel.Visibility == Visibility.Visible)
 					{
@@ -506,16 +506,16 @@ namespace RenameStudio
 						if (s != replacement) pattern.Focus();
 					}
 				};
-				close.Content = Row(T("收起", 11, "accent", false), Margin<FrameworkElement>(Glyph("up", 9, "accent"), 4d, 0d, 0d, 0d));
+				close.Content = Row(T("收起", 11, "accent", false), Margin(Glyph("up", 9, "accent"), 4d, 0d, 0d, 0d));
 				close.MinHeight = 20d;
 				close.Padding = M(2d, 0d, 2d, 0d);
 				close.ToolTip = "收起速查表  Esc";
 				Panel = Margin(Box(Stack(tabs, Margin(Line(), 0d, 6d, 0d, 4d), entries, Margin(GridOf("* Auto", caption, close), 4d, 4d, 0d, 0d)), "faint", 3d, 7d, "line"), 0d, 10d, 0d, 0d);
 				Panel.Name = "RegexReference";
-				pattern.PreviewKeyDown += new System.Windows.Input.KeyEventHandler(esc);
-				replacement.PreviewKeyDown += new System.Windows.Input.KeyEventHandler(esc);
-				Toggle.PreviewKeyDown += new System.Windows.Input.KeyEventHandler(esc);
-				Panel.PreviewKeyDown += new System.Windows.Input.KeyEventHandler(esc);
+				pattern.PreviewKeyDown += esc;
+				replacement.PreviewKeyDown += esc;
+				Toggle.PreviewKeyDown += esc;
+				Panel.PreviewKeyDown += esc;
 				// The panel starts hidden, and this call also sets the toggle's label and tooltip.
 				Open(false);
 			}
@@ -524,13 +524,13 @@ namespace RenameStudio
 			{
 				// Records whether a visible, attached panel is being hidden, so the view can
 				// scroll back to the toggle.
-				bool grew = Panel.Visibility == Visibility.Visible && Panel.Parent != null;
+				bool wasOpen = Panel.Visibility == Visibility.Visible && Panel.Parent != null;
 				Visible(Panel, show);
-				Toggle.Content = Row(T(show ? "收起速查表" : "正则速查表", 12, "accent", false), Margin<FrameworkElement>(Glyph(show ? "up" : "down", 10, "accent"), 5d, 0d, 0d, 0d));
+				Toggle.Content = Row(T(show ? "收起速查表" : "正则速查表", 12, "accent", false), Margin(Glyph(show ? "up" : "down", 10, "accent"), 5d, 0d, 0d, 0d));
 				Toggle.ToolTip = show ? "收起速查表  Esc" : "常用语法、文件名示例及分组引用";
 				// The first page is filled only on the first show.
 				if (show && entries.Children.Count == 0) Page(0);
-				if (show || grew)
+				if (show || wasOpen)
 				{
 					// Layout is updated first so BringIntoView uses the panel's new size.
 					Panel.UpdateLayout();

@@ -44,7 +44,7 @@ namespace RenameStudio
             foreach (UIElement child in tools.Children)
             {
                 if (child is Button)
-                    WindowChrome.SetIsHitTestVisibleInChrome((IInputElement)child, true);
+                    WindowChrome.SetIsHitTestVisibleInChrome(child, true);
             }
             Button min = ChromeIcon("WindowMinimize", "minimize", "最小化", () => { WindowState = WindowState.Minimized; }, "press");
             maximizeButton = ChromeIcon("WindowZoom", "maximize", "最大化", ToggleMaximized, "press");
@@ -436,14 +436,13 @@ namespace RenameStudio
             await PublicPreview(PublicEndpoint, text);
         }
         /// <summary>
-        /// Encodes the first rule's sort as index × 2 plus 1 for descending, where a null Desc
-        /// counts as descending. For example, key index 2 descending gives 5. It returns -1 when
+        /// Encodes the first rule's sort as index × 2 plus 1 for descending. For example, key index 2 descending gives 5. It returns -1 when
         /// SortBy is not a known key.
         /// </summary>
         static int RuleSort(Rule first)
         {
             int field = Array.IndexOf(sortKeys, first.SortBy);
-            return field < 0 ? -1 : field * 2 + (first.Desc != false ? 1 : 0);
+            return field < 0 ? -1 : field * 2 + (first.Desc ? 1 : 0);
         }
         /// <summary>
         /// Picks a short step label from Kind, Mode, B, Pos and the flags. Mode 8 replace is the
@@ -508,8 +507,8 @@ namespace RenameStudio
         {
             // A template with a stored sort shows the sort label first, then each step summary
             // joined by arrows.
-            int order = steps.Count > 0 && steps[0].TemplateSort ? RuleSort(steps[0]) : -1;
-            return (order >= 0 ? Engine.Sorts[order] + "  →  " : "") + string.Join("  →  ", steps.Select(Summary));
+            int sortIndex = steps.Count > 0 && steps[0].TemplateSort ? RuleSort(steps[0]) : -1;
+            return (sortIndex >= 0 ? Engine.Sorts[sortIndex] + "  →  " : "") + string.Join("  →  ", steps.Select(Summary));
         }
         /// <summary>
         /// Blank titles are refused, and overwriting needs confirmation. If saving preferences
