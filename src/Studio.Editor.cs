@@ -43,9 +43,9 @@ namespace RenameStudio {
 				add = Btn("叠加步骤", () => Popup(add, StepMenu()), "moresteps", "soft", "按顺序加入其他规则，支持重排和停用", "snap");
 				// Adds another rule of the current rule's kind, found by its index in
 				// Engine.Kinds.
-				var add2 = Btn(r.Kind == "replace" ? "添加替换规则" : "再加一条", () => AddRule(Array.IndexOf(Engine.Kinds, r.Kind)), "plus", "border", null, "snap");
-				foreach (var b in new[] { add, add2 }) { b.Height = 38; b.Padding = M(14, 0, 14, 0); }
-				var actions = Margin(Row(add2, Margin(add, 10, 0, 0, 0)), 22, 0, 0, 0);
+				var addAnother = Btn(r.Kind == "replace" ? "添加替换规则" : "再加一条", () => AddRule(Array.IndexOf(Engine.Kinds, r.Kind)), "plus", "border", null, "snap");
+				foreach (var b in new[] { add, addAnother }) { b.Height = 38; b.Padding = M(14, 0, 14, 0); }
+				var actions = Margin(Row(addAnother, Margin(add, 10, 0, 0, 0)), 22, 0, 0, 0);
 				// Any other kind adds nothing beyond the step strip.
 				switch (r.Kind) {
 				case "replace": Replacement(s, r, actions, reset); break;
@@ -83,14 +83,14 @@ namespace RenameStudio {
 			var label = Margin(T(title, 12, "sub"), 12, 0, 12, 0);
 			var frame = Box(GridOf("Auto 1 *", label, Divider(16), edit), "panel", 3, 0, "line"); frame.Height = 38;
 			label.Cursor = edit is ComboBox ? Cursors.Hand : Cursors.IBeam;
-			label.MouseLeftButtonDown += (src, hit) => { edit.Focus(); if (edit is ComboBox picker) picker.IsDropDownOpen = true; hit.Handled = true; };
+			label.MouseLeftButtonDown += (s, e) => { edit.Focus(); if (edit is ComboBox picker) picker.IsDropDownOpen = true; e.Handled = true; };
 			System.Windows.Automation.AutomationProperties.SetName(edit, title);
-			edit.IsKeyboardFocusWithinChanged += (src, hit) => frame.BorderBrush = BrushOf(edit.IsKeyboardFocusWithin ? "brand" : "line");
+			edit.IsKeyboardFocusWithinChanged += (s, e) => frame.BorderBrush = BrushOf(edit.IsKeyboardFocusWithin ? "brand" : "line");
 			if (edit is ComboBox pick) {
-				pick.DropDownOpened += (src, hit) => frame.BorderBrush = BrushOf("brand");
+				pick.DropDownOpened += (s, e) => frame.BorderBrush = BrushOf("brand");
 				// When the list closes, the highlight stays only if focus is still inside the
 				// combo.
-				pick.DropDownClosed += (src, hit) => frame.BorderBrush = BrushOf(pick.IsKeyboardFocusWithin ? "brand" : "line");
+				pick.DropDownClosed += (s, e) => frame.BorderBrush = BrushOf(pick.IsKeyboardFocusWithin ? "brand" : "line");
 			}
 			return frame;
 		}
@@ -293,7 +293,7 @@ namespace RenameStudio {
 				Btn("应用到预览", () => { f.Manual = input.Text; f.Use = true; w.Close(); Refresh(); }, null, "primary", null, "press"));
 			// A folder has its whole name selected. A file has only its base name selected:
 			// "report.pdf" selects the first 6 characters.
-			w.Loaded += (src, hit) => { input.Focus(); input.Select(0, f.Folder ? input.Text.Length : Path.GetFileNameWithoutExtension(input.Text).Length); };
+			w.Loaded += (s, e) => { input.Focus(); input.Select(0, f.Folder ? input.Text.Length : Path.GetFileNameWithoutExtension(input.Text).Length); };
 			w.ShowDialog();
 		}
 
@@ -371,7 +371,7 @@ namespace RenameStudio {
 		/// <summary>
 		/// A held F1 is marked handled on every repeat but opens help only on the first press.
 		/// </summary>
-		static void AttachHelp(Window parent, string topic) { parent.PreviewKeyDown += (src, hit) => { if (!HelpKey(hit)) return; hit.Handled = true; if (!hit.IsRepeat) OpenHelp(parent, topic); }; }
+		static void AttachHelp(Window parent, string topic) { parent.PreviewKeyDown += (s, e) => { if (!HelpKey(e)) return; e.Handled = true; if (!e.IsRepeat) OpenHelp(parent, topic); }; }
 		#endregion
 
 		#region Main window chrome
@@ -387,12 +387,12 @@ namespace RenameStudio {
 				CaptionHeight = 54, ResizeBorderThickness = new Thickness(ResizeEdge), GlassFrameThickness = M(0, 0, 0, 0), CornerRadius = new CornerRadius(0), UseAeroCaptionButtons = false
 			});
 			StateChanged += FrameState;
-			SourceInitialized += (src, hit) => {
+			SourceInitialized += (s, e) => {
 				var source = (System.Windows.Interop.HwndSource)PresentationSource.FromVisual(this);
 				source.AddHook(CaptionHit);
 				Closed += (sender, args) => source.RemoveHook(CaptionHit);
 			};
-			Deactivated += (src, hit) => ZoomFeedback(false);
+			Deactivated += (s, e) => ZoomFeedback(false);
 		}
 
 		#endregion

@@ -24,7 +24,7 @@ namespace RenameStudio
         Dictionary<int, (List<Rule>, int)> drafts = new Dictionary<int, (List<Rule>, int)>();
         List<Rule> storedRules = new List<Rule>();
         string manualInput = "", status = "", prompt = "", lastTemplate, draftTitle = "";
-        Action<string> writeOriginal = Clipboard.SetText;
+        Action<string> writeClipboard = Clipboard.SetText;
         /// <summary>
         /// Second launches leave their paths here as JSON string arrays, one file each.
         /// </summary>

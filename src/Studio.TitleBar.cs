@@ -191,7 +191,7 @@ namespace RenameStudio
             findInput.BringIntoView();
         }
         /// <summary>
-        /// writeOriginal is the clipboard writer. An ExternalException means the clipboard is held
+        /// An ExternalException means the clipboard is held
         /// by another process, and the user is asked to retry.
         /// </summary>
         void CopyFragment(string fragment)
@@ -200,7 +200,7 @@ namespace RenameStudio
                 return;
             try
             {
-                writeOriginal(fragment);
+                writeClipboard(fragment);
                 Sounds.Play("copy");
             }
             catch (ExternalException)
