@@ -153,8 +153,9 @@ public static class Disk{
    // Exactly one of Temp, From and To must hold the item's Key, and no two entries may claim the
    // same path.
    var hits=new[]{c.Temp,c.From,c.To}.Where(p=>p!=null&&(c.Folder?Directory.Exists(p):File.Exists(p))&&Id(p,c.Folder)==c.Key).Distinct(Engine.CI).ToArray();if(hits.Length!=1||!seen.Add(hits[0]))throw new IOException("无法唯一验证文件，未继续恢复\n"+c.From);loc[c]=hits[0];}
-  // A case-only rename makes From and To equal here, so it always goes through its temp. An item whose
-  // recorded ".rs-" temp it is not sitting in gets a fresh temp name, and the record is then re-saved.
+  // A case-only rename makes From and To equal here, so it always goes through its temp. An item
+  // that is not sitting in its recorded ".rs-" temp gets a fresh temp name, and the record is then
+  // re-saved.
   var pending=rec.Moves.Where(c=>c.Temp!=null&&(loc[c]!=c.From||Engine.CI.Equals(c.From,c.To))).ToList();bool tempsChanged=false;foreach(var c in pending)if(loc[c]!=c.Temp&&Path.GetFileName(c.Temp).StartsWith(".rs-")){c.Temp=Temporary(c,reserved);tempsChanged=true;}
   var moves=new List<Tuple<string,string,Change>>();var occupied=new HashSet<string>(seen,Engine.CI);
   // Occupancy is simulated, so every conflict surfaces before the first real move.
