@@ -436,8 +436,8 @@ namespace RenameStudio
             await PublicPreview(PublicEndpoint, text);
         }
         /// <summary>
-        /// Encodes the first rule's sort as index × 2 plus 1 for descending. For example, key index 2 descending gives 5. It returns -1 when
-        /// SortBy is not a known key.
+        /// Encodes the first rule's sort as index × 2 plus 1 for descending. For example, key index
+        /// 2 descending gives 5. It returns -1 when SortBy is not a known key.
         /// </summary>
         static int RuleSort(Rule first)
         {
